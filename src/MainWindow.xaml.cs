@@ -99,9 +99,7 @@ public partial class MainWindow : Window
     private AudioSender _audio;
     private AudioPlayer _player;
     private ViewerWindow _viewer;
-    private Transfers _xfer;
     private readonly ClipboardWatcher _clip;
-    private string _xferNote;
     private bool _gotScreen;
     private readonly DispatcherTimer _tick;
     private TextBlock _valPublic;
@@ -135,7 +133,6 @@ public partial class MainWindow : Window
     private long _keySeq;
     private LatestInfo _selfUpdate;
     private readonly object _inputLock;
-    private bool _boxHooked;
     private PullDialog _pull;
     private bool _powerDown;
     private bool _retrying;

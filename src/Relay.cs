@@ -87,10 +87,10 @@ namespace Ixlaren {
 		private async Task SendAsync(byte[] data, WebSocketMessageType type) {
 			if(!IsOpen) return;
 			// ClientWebSocket allows only one send at a time, so sends are serialized here.
-			await _sendLock.WaitAsync();
+			await _sendLock.WaitAsync().ConfigureAwait(false);
 			try {
 				using(var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-					await _ws.SendAsync(new ArraySegment<byte>(data), type, true, cts.Token);
+					await _ws.SendAsync(new ArraySegment<byte>(data), type, true, cts.Token).ConfigureAwait(false);
 			} catch { } finally { _sendLock.Release(); }
 		}
 

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Ixlaren.Tests
+{
+    public class ConnectionTests
+    {
+        [Fact]
+        public void PairConnectsOnLanHandshakesAndExchangesSealedTextAndBinary()
+        {
+            using (var p = new Pair())
+            {
+                p.Connect();
+                Assert.Equal("lan", p.A.Method);
+                Assert.True(p.Handshake("4821", "4821"));
+                Assert.True(p.A.Encrypted && p.B.Encrypted);
+
+                var bin = new BlockingCollection<byte[]>();
+                p.B.BinaryReceived += bin.Add;
+                p.A.Send("KEYS 안녕");
+                Assert.Equal("KEYS 안녕", Pair.Take(p.TextB, "KEYS "));
+
+                var big = new byte[p.A.MaxChunk];
+                new Random(3).NextBytes(big);
+                big[0] = 30;
+                p.A.SendBinary(big, 0, big.Length);
+                byte[] got;
+                Assert.True(bin.TryTake(out got, 10000));
+                Assert.Equal(big, got);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordProofIsRejected()
+        {
+            using (var p = new Pair())
+            {
+                p.Connect();
+                Assert.False(p.Handshake("4821", "4812"));
+                Assert.False(p.B.Encrypted);
+            }
+        }
+
+        [Fact]
+        public void SealedUnitsOpenInAnyOrderButNotWhenTouched()
+        {
+            var key = new byte[32];
+            var a = new Crypto(key, "nonce1");
+            var b = new Crypto(key, "nonce1");
+            byte[] one = a.Seal(new byte[] { 1, 2, 3 }, 0, 3);
+            byte[] two = a.Seal(new byte[40], 0, 40);
+            Assert.Equal(new byte[40], b.Open(two, 0, two.Length));
+            Assert.Equal(new byte[] { 1, 2, 3 }, b.Open(one, 0, one.Length));
+            Assert.Equal(new byte[] { 1, 2, 3 }, b.Open(one, 0, one.Length));
+            Assert.NotEqual(one, a.Seal(new byte[] { 1, 2, 3 }, 0, 3));
+            for (int n = 0; n <= 64; n++) Assert.True(a.Seal(new byte[n], 0, n).Length - n <= 48);
+
+            foreach (int i in new[] { 0, 20, two.Length - 1 })
+            {
+                var bad = (byte[])two.Clone();
+                bad[i] ^= 1;
+                Assert.Null(b.Open(bad, 0, bad.Length));
+            }
+            Assert.Null(new Crypto(key, "nonce2").Open(one, 0, one.Length));
+            Assert.Null(b.Open(one, 0, 10));
+        }
+
+        [Fact]
+        public void KeyExchangeAgreesAndRefusesBadKeys()
+        {
+            using (var x = new KeyExchange())
+            using (var y = new KeyExchange())
+            {
+                Assert.DoesNotContain(" ", x.PublicKey);
+                Assert.Equal(x.Secret(y.PublicKey), y.Secret(x.PublicKey));
+                var offCurve = Convert.FromBase64String(y.PublicKey);
+                offCurve[64] ^= 1;
+                Assert.Null(x.Secret(Convert.ToBase64String(offCurve)));
+                Assert.Null(x.Secret("not a key"));
+                Assert.Null(x.Secret(""));
+            }
+        }
+
+        [Fact]
+        public void FileAndClipGoThroughTransfers()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ixlaren-xfer-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string src = Path.Combine(dir, "보낼 파일.bin");
+            var data = new byte[300 * 1024];
+            new Random(7).NextBytes(data);
+            File.WriteAllBytes(src, data);
+            string inbox = Path.Combine(dir, "받음");
+            try
+            {
+                using (var p = new Pair())
+                {
+                    p.Connect();
+                    Assert.True(p.Handshake("1234", "1234"));
+                    using (var xa = new Transfers(p.A))
+                    using (var xb = new Transfers(p.B))
+                    {
+                        p.A.BinaryReceived += b => { if (Transfers.IsMine(b)) xa.OnBinary(b); };
+                        p.B.BinaryReceived += b => { if (Transfers.IsMine(b)) xb.OnBinary(b); };
+                        var file = new BlockingCollection<string>();
+                        var clip = new BlockingCollection<string>();
+                        xb.FileReceived += (name, path) => file.Add(path);
+                        xb.ClipReceived += clip.Add;
+
+                        xa.SendFile(src, "P:" + inbox);
+                        string path;
+                        Assert.True(file.TryTake(out path, 30000));
+                        Assert.Equal(Path.Combine(inbox, "보낼 파일.bin"), path);
+                        Assert.Equal(data, File.ReadAllBytes(path));
+
+                        xa.SendClip("복사한 글 ✓");
+                        string text;
+                        Assert.True(clip.TryTake(out text, 10000));
+                        Assert.Equal("복사한 글 ✓", text);
+                    }
+                }
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
+}

@@ -616,7 +616,7 @@ namespace Ixlaren
             var acctButtons = Row(BtnRegister, BtnAcctShow, BtnAcctOff);
             Grid.SetColumn(acctButtons, 1);
             AcctRow.Children.Add(AcctInfo); AcctRow.Children.Add(acctButtons);
-            TrustedTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 4) };
+            TrustedTitle = new TextBlock { Text = "주소록으로 이 PC에 연결할 수 있는 PC", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 4) };
             TrustedList = new StackPanel();
             CardThisPc = new Border
             {
@@ -631,16 +631,16 @@ namespace Ixlaren
             TxtPass = new TextBox { FontSize = 18, Margin = new Thickness(0, 0, 0, 6) };
             TxtPass.TextChanged += OnInputChanged;
             TxtPass.PreviewTextInput += OnDigitsOnly;
-            BookTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+            BookTitle = new TextBlock { Text = "주소록", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
             BtnDedicated = new Button { Content = "전용 도구", Margin = new Thickness(0, 0, 6, 0) };
             BtnDedicated.Click += OnDedicated;
             BtnAccount = new Button { Content = "계정" };
             BtnAccount.Click += OnAccount;
-            BookHint = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 4) };
+            BookHint = new TextBlock { Text = "번호 · 암호로 연결한 뒤 화면 창의 [주소록에 저장]을 누르면 여기에 나옵니다.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 4) };
             AcctTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 4) };
             AcctList = new StackPanel();
             BookList = new StackPanel();
-            RecentTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 4) };
+            RecentTitle = new TextBlock { Text = "최근 연결", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 4) };
             RecentList = new StackPanel();
             BtnConnect = new Button { Content = "연결", Margin = new Thickness(0, 10, 0, 0) };
             BtnConnect.Click += OnConnect;

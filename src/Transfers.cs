@@ -314,8 +314,10 @@ namespace Ixlaren
             }
             else
             {
-                lock (_lock) { Incoming inc; if (_in.TryGetValue(id, out inc)) inc.Paused = pause; }
+                Incoming inc;
+                lock (_lock) { if (_in.TryGetValue(id, out inc)) inc.Paused = pause; }
                 SendFlag(T_YIELD, id, pause);
+                if (inc != null && inc.Kind == KindFile) RaiseProgress(false, id, inc.Name, inc.Got, inc.Total, 0, inc.Paused, 0);
             }
         }
 

@@ -88,13 +88,65 @@ namespace Ixlaren.Tests
         [Fact]
         public void FileAndClipGoThroughTransfers()
         {
+            WithTransfers(300 * 1024, (xa, xb, src, inbox) =>
+            {
+                var file = new BlockingCollection<string>();
+                var clip = new BlockingCollection<string>();
+                xb.FileReceived += (name, path) => file.Add(path);
+                xb.ClipReceived += clip.Add;
+
+                xa.SendFile(src, "P:" + inbox);
+                string path;
+                Assert.True(file.TryTake(out path, 30000));
+                Assert.Equal(Path.Combine(inbox, Path.GetFileName(src)), path);
+                Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(path));
+
+                xa.SendClip("복사한 글 ✓");
+                string text;
+                Assert.True(clip.TryTake(out text, 10000));
+                Assert.Equal("복사한 글 ✓", text);
+            });
+        }
+
+        [Fact]
+        public void ReceiverPauseShowsAndResumeFinishes()
+        {
+            WithTransfers(2 * 1024 * 1024, (xa, xb, src, inbox) =>
+            {
+                uint id = 0;
+                bool shownAtOnce = false, pausing = false;
+                var file = new BlockingCollection<string>();
+                xb.FileReceived += (name, path) => file.Add(path);
+                xb.Progress += (outgoing, fid, name, done, total, rate, paused, left) =>
+                {
+                    if (id != 0 || pausing) { if (pausing && paused) shownAtOnce = true; return; }
+                    // 받는 스레드 안에서 멈춘다 — 그 사이에 다른 조각이 와서 표시를 대신할 수 없다
+                    pausing = true;
+                    xb.SetPaused(false, fid, true);
+                    pausing = false;
+                    id = fid;
+                };
+                xa.SendFile(src, "P:" + inbox);
+                Assert.True(SpinWait.SpinUntil(() => id != 0, 30000));
+                Assert.True(shownAtOnce);
+                string path;
+                Assert.False(file.TryTake(out path, 1500));
+
+                xb.SetPaused(false, id, false);
+                Assert.True(file.TryTake(out path, 30000));
+                Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(path));
+            });
+        }
+
+        // 인증된 두 세션 위에 양쪽 Transfers 를 MainWindow.3 의 OnBinary 처럼 잇는다
+        static void WithTransfers(int size, Action<Transfers, Transfers, string, string> body)
+        {
             string dir = Path.Combine(Path.GetTempPath(), "ixlaren-xfer-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             string src = Path.Combine(dir, "보낼 파일.bin");
-            var data = new byte[300 * 1024];
+            var data = new byte[size];
             new Random(7).NextBytes(data);
             File.WriteAllBytes(src, data);
-            string inbox = Path.Combine(dir, "받음");
             try
             {
                 using (var p = new Pair())
@@ -106,21 +158,7 @@ namespace Ixlaren.Tests
                     {
                         p.A.BinaryReceived += b => { if (Transfers.IsMine(b)) xa.OnBinary(b); };
                         p.B.BinaryReceived += b => { if (Transfers.IsMine(b)) xb.OnBinary(b); };
-                        var file = new BlockingCollection<string>();
-                        var clip = new BlockingCollection<string>();
-                        xb.FileReceived += (name, path) => file.Add(path);
-                        xb.ClipReceived += clip.Add;
-
-                        xa.SendFile(src, "P:" + inbox);
-                        string path;
-                        Assert.True(file.TryTake(out path, 30000));
-                        Assert.Equal(Path.Combine(inbox, "보낼 파일.bin"), path);
-                        Assert.Equal(data, File.ReadAllBytes(path));
-
-                        xa.SendClip("복사한 글 ✓");
-                        string text;
-                        Assert.True(clip.TryTake(out text, 10000));
-                        Assert.Equal("복사한 글 ✓", text);
+                        body(xa, xb, src, Path.Combine(dir, "받음"));
                     }
                 }
             }

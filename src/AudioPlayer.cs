@@ -80,12 +80,12 @@ namespace Ixlaren
                 o.Init(j);
                 o.Play();
                 _jit = j; _out = o;
-                try { Log.Write("소리 재생 시작 " + rate + "Hz"); } catch { }
+                Log.Write("소리 재생 시작 " + rate + "Hz");
             }
             catch (Exception e)
             {
                 _failed = true;   // 이 연결에서는 다시 열지 않음
-                try { Log.Write("소리 재생 못 함: " + e.Message); } catch { }
+                Log.Write("소리 재생 못 함: " + e.Message);
             }
         }
 

@@ -39,9 +39,9 @@ namespace Ixlaren
                 cap.DataAvailable += OnData;
                 cap.StartRecording();
                 _cap = cap;
-                try { Log.Write("소리 보내기 시작 " + cap.WaveFormat); } catch { }
+                Log.Write("소리 보내기 시작 " + cap.WaveFormat);
             }
-            catch (Exception e) { try { Log.Write("소리 캡처 못 함: " + e.Message); } catch { } }
+            catch (Exception e) { Log.Write("소리 캡처 못 함: " + e.Message); }
         }
 
         public void Stop()
@@ -68,7 +68,7 @@ namespace Ixlaren
             int bps = f.BitsPerSample / 8, ch = f.Channels;
             if (bps != 4 && bps != 2)
             {
-                if (!_badFormat) { _badFormat = true; try { Log.Write("소리 형식을 못 씀: " + f); } catch { } }
+                if (!_badFormat) { _badFormat = true; Log.Write("소리 형식을 못 씀: " + f); }
                 return list;
             }
             // 앞의 두 채널만(한 채널이면 양쪽에 같이) 16비트로

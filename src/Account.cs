@@ -132,7 +132,7 @@ namespace Ixlaren
         {
             try
             {
-                var r = await Http.PostAsync("https://remote-account.example/api/acct/" + op,
+                var r = await Http.PostAsync(Server.Address("https://remote-account.example/api/acct/") + op,
                     new StringContent(json, Encoding.UTF8, "application/json"));
                 string body = await r.Content.ReadAsStringAsync();
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(body)))

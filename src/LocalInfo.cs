@@ -8,14 +8,15 @@ namespace Ixlaren
 {
     /// <summary>
     /// 이 PC에서 받을 수 있는 길을 모은다: UDP 소켓(IPv4·IPv6), 내부망 주소, STUN 두 곳이 본 공인 주소,
-    /// 공유기 포트(UPnP, 안 되면 NAT-PMP). Session 은 여기 소켓으로 듣고 보낸다.
+    /// 공유기 포트(UPnP, 안 되면 NAT-PMP), 서버가 닿는지. Session 은 여기 소켓으로 듣고 보낸다.
     /// </summary>
     public sealed class LocalInfo : IDisposable
     {
-        private const string Stun1Host = "stun.l.google.com";
-        private const int Stun1Port = 19302;
-        private const string Stun2Host = "stun.cloudflare.com";
-        private const int Stun2Port = 3478;
+        // IXLAREN_SERVER 가 있으면 그 호스트의 포트+1, +2
+        private static readonly string Stun1Host = Server.Setting != null ? Server.Setting.DnsSafeHost : "stun.l.google.com";
+        private static readonly int Stun1Port = Server.Setting != null ? Server.Setting.Port + 1 : 19302;
+        private static readonly string Stun2Host = Server.Setting != null ? Server.Setting.DnsSafeHost : "stun.cloudflare.com";
+        private static readonly int Stun2Port = Server.Setting != null ? Server.Setting.Port + 2 : 3478;
 
         public P2PSocket V4 { get; private set; }
         public P2PSocket V6 { get; private set; }
@@ -57,7 +58,9 @@ namespace Ixlaren
             var stun1 = me.V4.StunAsync(Stun1Host, Stun1Port);
             var stun2 = me.V4.StunAsync(Stun2Host, Stun2Port);
             var port = me.OpenPortAsync();
-            await Task.WhenAll(stun1, stun2, port);
+            var server = Server.PeerAsync("");   // 서버가 닿는지: 빈 번호를 물어 답이 오면
+            await Task.WhenAll(stun1, stun2, port, server);
+            me.ServerOk = server.Result != null;
 
             if (stun1.Result != null) me.Cands["stun"] = stun1.Result;
             if (stun2.Result != null) me.Cands["stun2"] = stun2.Result;

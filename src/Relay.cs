@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace Ixlaren {
 	// 중계.
 	public sealed class Relay : IRelayLink, IDisposable {
-		public const string BaseUrl = "wss://relay.example/api/relay/";
+		public static readonly string BaseUrl = Server.Address("wss://relay.example/api/relay/");
 
 		// 중계를 쓸지
 		public const bool Enabled = true;

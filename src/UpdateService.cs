@@ -21,9 +21,9 @@ namespace Ixlaren
     /// </summary>
     internal static class UpdateService
     {
-        public const string LatestUrl = "https://updates.example/latest.json";
-        public const string DownloadUrl = "https://updates.example/Ixlaren.exe";
-        public const string SetupUrl = "https://updates.example/Ixlaren_setup.exe";
+        public static readonly string LatestUrl = Server.Address("https://updates.example/latest.json");
+        public static readonly string DownloadUrl = Server.Address("https://updates.example/Ixlaren.exe");
+        public static readonly string SetupUrl = Server.Address("https://updates.example/Ixlaren_setup.exe");
         public const string PageUrl = "https://homepage.example/ixlaren/";
 
         /// <summary>Run as this file name right after an update, to say so and delete the old file.</summary>

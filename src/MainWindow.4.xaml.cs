@@ -179,6 +179,8 @@ namespace Ixlaren
             string args = "--code " + _myCode + " --key " + _key + " --pass " + _myPass;
             string? error = await UpdateService.RunQuietAsync(latest, () =>
             {
+                // 관리자로 다시 켤 때처럼, 닫히는 창이 아무도 없는 이 PC 앞에서 묻지 않게 한다
+                _restarting = true;
                 try
                 {
                     // The callback tells the viewer twice just before the restart, so it starts
@@ -192,6 +194,7 @@ namespace Ixlaren
                 {
                 }
             }, args);
+            if (error != null) _restarting = false;
             if (error != null && _session == s0)
                 s0.Send("NOTE 업데이트하지 못했습니다|" + error + " (지금 버전 그대로입니다)");
         }
@@ -595,21 +598,6 @@ namespace Ixlaren
                     OnKeyCheck(arg);
                     return;
                 }
-                if (cmd == "ADMINSTATE" && _viewer != null)
-                {
-                    _viewer.SetPeerAdmin(arg == "1");
-                    return;
-                }
-                if (cmd == "ADMINWAIT" && _viewer != null)
-                {
-                    _viewer.Notice("상대 PC에 관리자 확인 창이 떴습니다", "그 PC 앞에서 [예]를 눌러야 합니다 (확인 창은 원격으로 보이지 않음)");
-                    return;
-                }
-                if (cmd == "ADMINFAIL" && _viewer != null)
-                {
-                    _viewer.Notice("관리자로 다시 켜지 못했습니다", "상대 PC의 확인 창에서 [아니요]를 눌렀거나 창을 닫았습니다");
-                    return;
-                }
                 if (cmd == "AUDIO" && _authed)
                 {
                     _audioMode = arg == "P" ? 1 : arg == "C" ? 2 : 0;
@@ -655,7 +643,7 @@ namespace Ixlaren
             {
                 // Viewer side: the host's HI carries the nonce and the host's public key. The
                 // proof order (nonce|host key|viewer key) must match what the host checks.
-                if (cmd == "HI" && !_authed && !_helper)
+                if (cmd == "HI" && !_authed)
                 {
                     string[] parts = arg.Split(' ');
                     if (parts.Length < 2) return;
@@ -688,6 +676,21 @@ namespace Ixlaren
                     CheckKeyAfterConnect();
                     _helperConnected = true;
                     RefreshBook();
+                    return;
+                }
+                if (cmd == "ADMINSTATE" && _viewer != null)
+                {
+                    _viewer.SetPeerAdmin(arg == "1");
+                    return;
+                }
+                if (cmd == "ADMINWAIT" && _viewer != null)
+                {
+                    _viewer.Notice("상대 PC에 관리자 확인 창이 떴습니다", "그 PC 앞에서 [예]를 눌러야 합니다 (확인 창은 원격으로 보이지 않음)");
+                    return;
+                }
+                if (cmd == "ADMINFAIL" && _viewer != null)
+                {
+                    _viewer.Notice("관리자로 다시 켜지 못했습니다", "상대 PC의 확인 창에서 [아니요]를 눌렀거나 창을 닫았습니다");
                     return;
                 }
                 if (cmd == "BLOCKED" && _viewer != null)

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     const int OnlineSec = 660;
     readonly List<KeyValuePair<string, Ellipse>> _bookDots = new List<KeyValuePair<string, Ellipse>>();
     readonly List<KeyValuePair<string, Ellipse>> _acctDots = new List<KeyValuePair<string, Ellipse>>();
-    Dictionary<string, int> _ages = new Dictionary<string, int>();
+    Dictionary<string, int> _ages;
     DispatcherTimer _onlineTimer;
     bool _onlineBusy;
 

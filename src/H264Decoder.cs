@@ -245,8 +245,8 @@ namespace Ixlaren
             try { Com.Check(Com.F<FnIPI>(_t, 15).Invoke(_t, 0, inType, 0), "디코더 입력 형식"); } // SetInputType
             finally { Com.Release(ref inType); }
             SetOutputNv12();
-            Com.F<FnIP>(_t, 23).Invoke(_t, MF.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero);
-            Com.F<FnIP>(_t, 23).Invoke(_t, MF.MFT_MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero);
+            Com.F<FnIP>(_t, 23).Invoke(_t, MF.MSG_BEGIN_STREAMING, IntPtr.Zero);
+            Com.F<FnIP>(_t, 23).Invoke(_t, MF.MSG_START_OF_STREAM, IntPtr.Zero);
         }
 
         // 출력 형식 중 NV12를 찾아 정한다.
@@ -277,7 +277,7 @@ namespace Ixlaren
             }
             MF.OutputStreamInfo si;
             Com.Check(Com.F<MF.FnStreamInfoOut>(_t, 7).Invoke(_t, 0, out si), "디코더 출력 정보");
-            _provides = (si.Flags & (MF.DSC_PROVIDES_SAMPLES | MF.DSC_CAN_PROVIDE_SAMPLES)) != 0;
+            _provides = (si.Flags & (MF.OUT_PROVIDES_SAMPLES | MF.OUT_CAN_PROVIDE_SAMPLES)) != 0;
             // When the decoder does not supply samples, each caller sample must hold at least one
             // NV12 frame. For 1920x1080 that is 3,110,400 bytes.
             _outSize = Math.Max(si.Size, Math.Max(1, W * H * 3 / 2));
@@ -294,7 +294,7 @@ namespace Ixlaren
                 int h = Com.F<FnIPI>(_t, 24).Invoke(_t, 0, sample, 0); // ProcessInput
                 // If input is refused, pending output is drained first and the sample is offered
                 // one more time. A second refusal is thrown.
-                if (h == MF.MF_E_NOTACCEPTING)
+                if (h == MF.E_NOTACCEPTING)
                 {
                     Drain(onFrame);
                     h = Com.F<FnIPI>(_t, 24).Invoke(_t, 0, sample, 0);
@@ -307,7 +307,7 @@ namespace Ixlaren
 
         public void Flush()
         {
-            try { Com.F<FnIP>(_t, 23).Invoke(_t, MF.MFT_MESSAGE_COMMAND_FLUSH, IntPtr.Zero); } catch { }
+            try { Com.F<FnIP>(_t, 23).Invoke(_t, MF.MSG_FLUSH, IntPtr.Zero); } catch { }
         }
 
         private void Drain(FrameHandler onFrame)
@@ -322,10 +322,10 @@ namespace Ixlaren
                 int h = Com.F<MF.FnProcessOutput>(_t, 25).Invoke(_t, 0, 1, ref buf, out status);
                 try
                 {
-                    if (h == MF.MF_E_TRANSFORM_NEED_MORE_INPUT) break;
+                    if (h == MF.E_NEED_MORE_INPUT) break;
                     // After a format change the output type must be set again, which also updates
                     // W, H and _outSize, before output is asked for again.
-                    if (h == MF.MF_E_TRANSFORM_STREAM_CHANGE) { SetOutputNv12(); continue; }
+                    if (h == MF.E_STREAM_CHANGE) { SetOutputNv12(); continue; }
                     Com.Check(h, "디코더 결과");
                     if (buf.Sample != IntPtr.Zero) Deliver(buf.Sample, onFrame);
                 }

@@ -13,7 +13,7 @@ namespace Ixlaren
     // 보통 화질: 화면에서 바뀐 칸만 JPEG로 보냄 (받는 쪽은 ScreenReceiver).
     //   칸 조각 [1 프레임4 칸2 x2 y2 w2 h2 조각번호2 조각수2 화면가로2 화면세로2] + JPEG 한 토막
     //   프레임 끝 [2 프레임4 화면가로2 화면세로2 칸수2] → 보는 쪽이 [3 프레임4 칸수2 칸번호2…]로 다 받은 칸을 알려 줌.
-    // 못 받은 칸은 다음 프레임에 다시 보낸다.
+    // 못 받은 칸은 다음 프레임에 다시 보낸다. 보안 화면에 있는 동안은 에이전트가 찍은 화면을 쓴다.
     public sealed class ScreenSender : ScreenSource
     {
         const int Tile = 128;
@@ -109,16 +109,18 @@ namespace Ixlaren
                         prev = null;   // 다음 장은 통째로
                     }
 
+                    // 보안 화면이면 에이전트가 찍어 준 화면(커서가 그려져 있음).
+                    bool secure = SecureDesk.Active;
                     if (sw.ElapsedMilliseconds - lastMouse >= (_s.ViaRelay ? 50 : 8))
                     {
                         lastMouse = sw.ElapsedMilliseconds;
                         if (_cursor == null) _cursor = new CursorShare(_s);
-                        _cursor.Tick(_ox, _oy, w, h);
+                        if (secure) _cursor.Hide(); else _cursor.Tick(_ox, _oy, w, h);
                     }
                     if (sw.ElapsedMilliseconds - lastGrab < Interval || !Ready()) { Thread.Sleep(8); continue; }
                     lastGrab = sw.ElapsedMilliseconds;
 
-                    if (!GdiGrab(bmp, cur)) { Thread.Sleep(300); continue; }
+                    if (!(secure ? AgentClient.Grab(m, cur) : GdiGrab(bmp, cur))) { Thread.Sleep(300); continue; }
 
                     bool[] dirty;
                     lock (_lock) dirty = (bool[])_dirty.Clone();

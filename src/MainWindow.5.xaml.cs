@@ -644,17 +644,18 @@ namespace Ixlaren
             RecentList = new StackPanel();
             BtnConnect = new Button { Content = "연결", Margin = new Thickness(0, 10, 0, 0) };
             BtnConnect.Click += OnConnect;
-            CardPeer = new Border
-            {
-                Child = Column(TxtPeer, TxtPass, Row(BookTitle, BtnDedicated, BtnAccount), BookHint, AcctTitle, AcctList, BookList, RecentTitle, RecentList, BtnConnect),
-                Padding = new Thickness(12), Margin = new Thickness(6, 0, 0, 0)
-            };
+            // 번호 · 암호 입력만 카드에 — 전용 리모는 이것을 감추고 옆의 주소록만 보인다
+            CardPeer = new Border { Child = Column(TxtPeer, TxtPass), Padding = new Thickness(12) };
+            var bookHead = Row(BookTitle, BtnDedicated, BtnAccount);
+            bookHead.Margin = new Thickness(0, 12, 0, 0);
+            var peerSide = Column(CardPeer, BtnConnect, bookHead, BookHint, AcctTitle, AcctList, BookList, RecentTitle, RecentList);
+            peerSide.Margin = new Thickness(6, 0, 0, 0);
 
             var cards = new Grid();
             cards.ColumnDefinitions.Add(new ColumnDefinition());
             cards.ColumnDefinitions.Add(new ColumnDefinition());
-            Grid.SetColumn(CardPeer, 1);
-            cards.Children.Add(CardThisPc); cards.Children.Add(CardPeer);
+            Grid.SetColumn(peerSide, 1);
+            cards.Children.Add(CardThisPc); cards.Children.Add(peerSide);
 
             // 아래 줄: 상태
             StatusDot = new Ellipse { Width = 10, Height = 10, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };

@@ -221,25 +221,6 @@ namespace Ixlaren
             }
         }
 
-        bool GdiGrab(Bitmap bmp, byte[] bgra)
-        {
-            try
-            {
-                using (Graphics g = Graphics.FromImage(bmp))
-                    g.CopyFromScreen(_ox, _oy, 0, 0, bmp.Size, CopyPixelOperation.SourceCopy);
-                var d = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
-                try
-                {
-                    int row = bmp.Width * 4;
-                    for (int y = 0; y < bmp.Height; y++)
-                        Marshal.Copy(IntPtr.Add(d.Scan0, y * d.Stride), bgra, y * row, row);
-                }
-                finally { bmp.UnlockBits(d); }
-                return true;
-            }
-            catch { return false; }
-        }
-
         static void Put16(byte[] p, int o, int v) { p[o] = (byte)v; p[o + 1] = (byte)(v >> 8); }
         static void Put32(byte[] p, int o, uint v) { p[o] = (byte)v; p[o + 1] = (byte)(v >> 8); p[o + 2] = (byte)(v >> 16); p[o + 3] = (byte)(v >> 24); }
     }

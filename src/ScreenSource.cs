@@ -1,3 +1,8 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+
 namespace Ixlaren
 {
     // 이 PC의 화면을 보내는 것(고화질 VideoSender · 보통 화질 ScreenSender)의 공통 모습.
@@ -18,5 +23,30 @@ namespace Ixlaren
         public abstract void Refresh();
         // 보는 쪽에서 온 바이너리(확인 · 요청).
         public abstract void OnAck(byte[] p);
+
+        // 예전 캡처(GDI). 고화질은 DXGI 캡처가 안 될 때만, 보통 화질은 늘 이것으로 찍는다.
+        protected bool GdiGrab(Bitmap bmp, byte[] bgra)
+        {
+            try
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                    g.CopyFromScreen(_ox, _oy, 0, 0, bmp.Size, CopyPixelOperation.SourceCopy);
+                var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
+                try
+                {
+                    int row = bmp.Width * 4;
+                    // When the bitmap rows are not padded, one bulk copy is enough; otherwise each
+                    // row is copied so padding stays out of bgra.
+                    if (data.Stride == row)
+                        Marshal.Copy(data.Scan0, bgra, 0, row * bmp.Height);
+                    else
+                        for (int y = 0; y < bmp.Height; y++)
+                            Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), bgra, y * row, row);
+                }
+                finally { bmp.UnlockBits(data); }
+                return true;
+            }
+            catch { return false; }
+        }
     }
 }

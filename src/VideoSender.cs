@@ -389,31 +389,6 @@ namespace Ixlaren
             if (a != null) a((enc.Hardware ? "하드웨어 " : "") + enc.Name + (dxgi ? "" : " · GDI 캡처"));
         }
 
-        // 예전 캡처(DXGI 캡처가 안 될 때만).
-        bool GdiGrab(Bitmap bmp, byte[] bgra)
-        {
-            try
-            {
-                using (Graphics g = Graphics.FromImage(bmp))
-                    g.CopyFromScreen(_ox, _oy, 0, 0, bmp.Size, CopyPixelOperation.SourceCopy);
-                var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
-                try
-                {
-                    int row = bmp.Width * 4;
-                    // When the bitmap rows are not padded, one bulk copy is enough; otherwise each
-                    // row is copied so padding stays out of bgra.
-                    if (data.Stride == row)
-                        Marshal.Copy(data.Scan0, bgra, 0, row * bmp.Height);
-                    else
-                        for (int y = 0; y < bmp.Height; y++)
-                            Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), bgra, y * row, row);
-                }
-                finally { bmp.UnlockBits(data); }
-                return true;
-            }
-            catch { return false; }
-        }
-
         // 커서: 직접 연결이면 8ms, 중계면 50ms마다 알림.
         CursorShare _cursor;
         void SendCursor(int w, int h)

@@ -128,6 +128,7 @@ namespace Ixlaren
         Point _handleDown;
         double _handleStart;
         bool _handleDragged;
+        DateTime _topSince = DateTime.MinValue;
 
         // 키보드 훅 · 게임 모드
         IntPtr _hwnd, _kbHook;
@@ -222,6 +223,7 @@ namespace Ixlaren
             _screen.MouseDown += OnMouseDown;
             _screen.MouseUp += OnMouseUp;
             _screen.MouseWheel += OnMouseWheel;
+            PreviewMouseMove += OnTopEdge;
             var view = new Viewbox { Child = _screen, Stretch = Stretch.Uniform };
 
             // 알림 글
@@ -611,6 +613,14 @@ namespace Ixlaren
             if (_game || !Pos(e, out int x, out int y) || (x == _lastX && y == _lastY)) return;
             _lastX = x; _lastY = y;
             SendInput?.Invoke($"M {x} {y}", false);
+        }
+
+        // 전체 화면에서 맨 위에 잠깐 멈췄다가 한 번 더 밀면 손잡이 판을 연다
+        void OnTopEdge(object sender, MouseEventArgs e)
+        {
+            if (!_full || e.GetPosition(this).Y >= 1) { _topSince = DateTime.MinValue; return; }
+            if (_topSince == DateTime.MinValue) _topSince = DateTime.UtcNow;
+            else if ((DateTime.UtcNow - _topSince).TotalMilliseconds >= 400) { _handlePanel.Visibility = Visibility.Visible; _topSince = DateTime.MinValue; }
         }
 
         void OnMouseDown(object sender, MouseButtonEventArgs e)

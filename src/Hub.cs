@@ -132,14 +132,7 @@ namespace Ixlaren
         {
             _cts.Cancel();
             var ws = _ws; _ws = null;
-            if (ws == null) return;
-            try
-            {
-                if (ws.State == WebSocketState.Open)
-                    ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).Wait(1000);
-            }
-            catch { }
-            try { ws.Dispose(); } catch { }
+            WsLink.Close(ws);
         }
     }
 }

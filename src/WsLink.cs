@@ -83,6 +83,12 @@ namespace Ixlaren
         {
             _closed = true;
             var ws = _ws; _ws = null;
+            Close(ws);
+        }
+
+        // 이쪽이 끊는다는 표시를 보내고 잠깐 기다린 뒤 닫는다 (Hub 도 같이 쓴다)
+        internal static void Close(WebSocket ws)
+        {
             if (ws == null) return;
             try
             {

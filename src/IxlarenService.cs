@@ -81,7 +81,7 @@ namespace Ixlaren
         protected override void OnStop()
         {
             _run = false;
-            lock (_lock) { Kill(_agent); _agent = null; }
+            lock (_lock) { Kill(_agent); _agent = null; Kill(_system); _system = null; }
             Log.Write("서비스 멈춤");
         }
 

@@ -21,16 +21,17 @@ namespace Ixlaren
             get { return Path.Combine(DataStore.Dir, "ixlaren.log"); }
         }
 
-        // 절대 던지지 않는다. 다른 프로세스가 쓰는 중이면 잠깐 기다렸다 다시, 그래도 안 되면 버린다.
+        // 절대 던지지 않는다. 데이터 폴더가 없으면 만들지 않고 버린다.
+        // 다른 프로세스가 쓰는 중이면 잠깐 기다렸다 다시, 그래도 안 되면 버린다.
         public static void Write(string text)
         {
             try
             {
+                if (!Directory.Exists(DataStore.Dir)) return;
                 byte[] line = Encoding.UTF8.GetBytes(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")
                     + " [" + _who + "] " + text + Environment.NewLine);
                 lock (_lock)
                 {
-                    Directory.CreateDirectory(DataStore.Dir);
                     for (int i = 0; i < 5; i++)
                     {
                         try

@@ -487,6 +487,7 @@ namespace Ixlaren
             // The dedicated layout applies only to the embedded build, and never in helper mode.
             if (!DataStore.Embedded || _helper) return;
             CardThisPc.Visibility = Visibility.Collapsed;
+            ((Grid)CardThisPc.Parent).ColumnDefinitions[0].Width = new GridLength(0);
             CardPeer.Visibility = Visibility.Collapsed;
             BtnConnect.Visibility = Visibility.Collapsed;
             BtnAccount.Visibility = Visibility.Collapsed;

@@ -616,7 +616,7 @@ namespace Ixlaren
                     {
                         _viewerWantsVideo = true;
                         _videoBroken = false;
-                        if (_sender is ScreenSender && VideoPathOk)
+                        if (_sender is ScreenSender && VideoPathOk && !SecureDesk.Active)
                         {
                             SwitchToVideo();
                             return;

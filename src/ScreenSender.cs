@@ -21,6 +21,7 @@ namespace Ixlaren
         const int Interval = 66;            // 초당 약 15장
         const int MaxWaiting = 3;           // 확인을 기다리는 프레임이 이만큼이면 쉰다
         const int AckTimeoutMs = 1000;      // 이 안에 확인이 없으면 그 프레임의 칸을 다시 보냄
+        const long Quality = 70;            // JPEG 품질 — 보는 쪽 상태 줄에 "JPEG 70"
 
         readonly Session _s;
         volatile bool _run;
@@ -46,7 +47,7 @@ namespace Ixlaren
             _s = s;
             // 프레임 번호는 보내는 것이 바뀌어도 계속 커지게 (받는 쪽은 8장 넘게 지난 번호를 버림).
             _frame = (uint)Environment.TickCount;
-            _quality.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 70L);
+            _quality.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, Quality);
         }
 
         public override void Start()
@@ -86,7 +87,7 @@ namespace Ixlaren
             Bitmap bmp = null;
             Monitors.Mon m = null;
             var sw = Stopwatch.StartNew();
-            long lastGrab = -Interval, lastMouse = 0;
+            long lastGrab = -Interval, lastMouse = 0, lastSec = -1000;
             try
             {
                 while (_run)
@@ -117,6 +118,8 @@ namespace Ixlaren
                         if (_cursor == null) _cursor = new CursorShare(_s);
                         if (secure) _cursor.Hide(); else _cursor.Tick(_ox, _oy, w, h);
                     }
+                    // 1초마다 품질을 알림 (MODE가 오면 보는 쪽이 지우므로 한 번으로는 모자람).
+                    if (sw.ElapsedMilliseconds - lastSec >= 1000) { lastSec = sw.ElapsedMilliseconds; _s.Send("Q " + Quality); }
                     if (sw.ElapsedMilliseconds - lastGrab < Interval || !Ready()) { Thread.Sleep(8); continue; }
                     lastGrab = sw.ElapsedMilliseconds;
 

@@ -12,6 +12,7 @@ namespace Ixlaren
     public static class DataStore
     {
         private static IxlarenSettings _cache;
+        private static bool _unread;     // 있던 설정 파일을 읽지 못했다 — 덮기 전에 옆에 남긴다
 
         public static string Dir
         {
@@ -48,7 +49,7 @@ namespace Ixlaren
                         _cache = (IxlarenSettings)new DataContractJsonSerializer(typeof(IxlarenSettings)).ReadObject(fs);
                 }
             }
-            catch { }
+            catch { _unread = File.Exists(FilePath); }
             if (_cache == null) _cache = new IxlarenSettings();
             if (_cache.Book == null) _cache.Book = new List<BookEntry>();
             if (_cache.Recent == null) _cache.Recent = new List<BookEntry>();
@@ -64,6 +65,7 @@ namespace Ixlaren
             try
             {
                 Directory.CreateDirectory(Dir);
+                if (_unread) { File.Copy(FilePath, FilePath + ".bad", true); _unread = false; }   // 주소록과 키를 잃지 않도록
                 string tmp = FilePath + ".tmp";
                 using (FileStream fs = File.Create(tmp))
                     new DataContractJsonSerializer(typeof(IxlarenSettings)).WriteObject(fs, Load());

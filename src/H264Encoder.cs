@@ -282,7 +282,7 @@ namespace Ixlaren
         bool PollEvent(List<Frame> outputs) {
             int hr = Com.F<FnIOutP>(_events, 3)(_events, 1, out var ev);
             // Polling without blocking; no event means nothing to do, any other error throws.
-            if (hr == MF_E_NO_EVENTS_AVAILABLE || ev == IntPtr.Zero) return false;
+            if (hr == MF_E_NO_EVENTS_AVAILABLE || (hr >= 0 && ev == IntPtr.Zero)) return false;
             Com.Check(hr, "압축기 이벤트");
             try {
                 Com.F<FnOutI>(ev, 33)(ev, out int type);

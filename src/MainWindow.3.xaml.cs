@@ -90,7 +90,7 @@ namespace Ixlaren
                         if ((DateTime.UtcNow - _lastRegister).TotalMinutes > 10)
                         {
                             var again = await Server.RegisterAsync(_myCode, _key, _me.CandsText, FixedOn);
-                            if (again != null) { _myCode = again; _lastRegister = DateTime.UtcNow; MyCode.Text = again.Substring(0, 3) + " " + again.Substring(3); }
+                            if (again != null) { if (again != _myCode) _lastMsg = 0; _myCode = again; _lastRegister = DateTime.UtcNow; MyCode.Text = again.Substring(0, 3) + " " + again.Substring(3); }
                         }
                         EnsureHub();
                         var hubOn = _hub != null && _hub.Connected;
@@ -213,13 +213,14 @@ namespace Ixlaren
         private async void StartHost(string peerCode, Dictionary<string, System.Net.IPEndPoint> peer, bool peerTun)
         {
             BeginSession(Role.Host, peerCode, peer, initiator: false);
+            var sess = _session;
             _session.PeerTunnel = peerTun;
 
             ShowLink("StWarn", peerCode + " PC가 연결하려고 합니다", "연결 중...");
             var ok = await _session.ConnectAsync(s => SetStatus("StWarn", s));
-            // EndSession may have run during the await, so a null session means this attempt was
-            // cancelled.
-            if (_session == null) return;
+            // EndSession may have run during the await, so any other session (or none) means this
+            // attempt was cancelled.
+            if (_session != sess) return;
             if (!ok) { EndSession("StErr", "연결하지 못했습니다 (" + peerCode + ")"); return; }
 
             _nonce = Auth.NewNonce();
@@ -229,12 +230,12 @@ namespace Ixlaren
             _rejected = false;
             // HI with a fresh nonce and public key is sent every second, since a single message
             // can be lost, until the password is checked, refused or 15 seconds pass.
-            while (_session != null && !_authed && !_rejected && DateTime.UtcNow < end)
+            while (_session == sess && !_authed && !_rejected && DateTime.UtcNow < end)
             {
                 _session.Send("HI " + _nonce + " " + _kx.PublicKey);
                 await Task.Delay(1000);
             }
-            if (_session != null && !_authed && !_rejected)
+            if (_session == sess && !_authed && !_rejected)
                 EndSession("StErr", "암호 확인이 끝나지 않아 끊었습니다");
         }
 

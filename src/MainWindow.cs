@@ -514,7 +514,8 @@ namespace Ixlaren
             _spawnCode = code; _spawnAt = DateTime.UtcNow;
             try
             {
-                string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                string exe;
+                using (var me = System.Diagnostics.Process.GetCurrentProcess()) exe = me.MainModule.FileName;
                 var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe,
                     "--helper --connect " + code + (kid != null ? " --kid " + kid : ""))
                 { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = Path.GetDirectoryName(exe) });
@@ -525,6 +526,7 @@ namespace Ixlaren
                 // Closing stdin ends the helper's ReadLine even if it is waiting, so the child
                 // never blocks on input.
                 p.StandardInput.Close();
+                p.Dispose();
                 SetStatus("StOk", "새 창에서 " + code + " PC에 연결합니다");
             }
             catch (Exception e) { MessageDialog.Show(this, "새 창을 열지 못했습니다", e.Message); }

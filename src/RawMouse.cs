@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -13,6 +14,11 @@ namespace Ixlaren {
 		/// only when the last instance ends.
 		/// </summary>
 		private static int _alive;
+		/// <summary>
+		/// Live message windows in creation order. Only the window in the last registration call
+		/// receives raw input, so when one ends the newest remaining one is registered again.
+		/// </summary>
+		private static readonly List<IntPtr> _windows = new List<IntPtr>();
 		private readonly ManualResetEvent _ready = new ManualResetEvent(false);
 
 		private const uint RID_INPUT = 0x10000003;
@@ -60,19 +66,27 @@ namespace Ixlaren {
 				// A message-only window receives raw input without ever being shown.
 				_hwnd = CreateWindowEx(0, cls, "", 0, 0, 0, 0, 0, new IntPtr(-3) /*HWND_MESSAGE*/, IntPtr.Zero, wc.Instance, IntPtr.Zero);
 				if(_hwnd == IntPtr.Zero) return;
+				IntPtr mine = _hwnd; // Dispose clears _hwnd before the loop ends
 
 				var rid = new RAWINPUTDEVICE {
 					UsagePage = 1, Usage = 2, // mouse
 					Flags = 0x100 /*INPUTSINK*/,
 					Target = _hwnd
 				};
-				RegisterRawInputDevices(new[] { rid }, 1, (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE)));
+				lock(_windows) { _windows.Add(mine); RegisterRawInputDevices(new[] { rid }, 1, (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE))); }
 				_ready.Set();
 
 				MSG m;
 				while(GetMessage(out m, IntPtr.Zero, 0, 0) > 0) {
 					TranslateMessage(ref m);
 					DispatchMessage(ref m);
+				}
+				lock(_windows) {
+					_windows.Remove(mine);
+					if(_windows.Count > 0) {
+						rid.Target = _windows[_windows.Count - 1];
+						RegisterRawInputDevices(new[] { rid }, 1, (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE)));
+					}
 				}
 				if(Interlocked.Decrement(ref _alive) == 0) {
 					var un = new RAWINPUTDEVICE { UsagePage = 1, Usage = 2, Flags = 0x1 /*REMOVE*/, Target = IntPtr.Zero };

@@ -411,7 +411,7 @@ namespace Ixlaren
                     if (sep >= 0) { dest = name.Substring(0, sep); name = name.Substring(sep + 1); }
                     inc = new Incoming { Kind = p[5], Total = BitConverter.ToInt64(p, 6), Name = SafeName(name), Dest = dest };
                     if (inc.Total < 0 || (inc.Kind == KindClip && inc.Total > MaxClip)
-                        || (inc.Kind == KindImage && inc.Total > MaxImage) || inc.Kind > KindImage) return;
+                        || (inc.Kind == KindImage && inc.Total > MaxImage) || inc.Kind < KindClip || inc.Kind > KindImage) return;
                     if (inc.Kind == KindFile)
                     {
                         inc.FinalPath = Path.Combine(ResolveDest(inc.Dest), inc.Name);

@@ -19,6 +19,8 @@ namespace Ixlaren
         /// <summary>Windows 시계 조각을 1ms로 줄인다.</summary>
         [DllImport("winmm.dll")]
         static extern int timeBeginPeriod(int ms);
+        [DllImport("winmm.dll")]
+        static extern int timeEndPeriod(int ms);
 
         public event Action<Stat> Stats;
         /// <summary>새 화면. 가로, 세로, BGRA 바이트를 넘긴다. 다 그리면 <see cref="Release"/>를 부른다.</summary>
@@ -477,7 +479,7 @@ namespace Ixlaren
                 }
             }
             catch (Exception e) { Fail("영상 받기 오류: " + e.Message); }
-            finally { if (dec != null) dec.Dispose(); }
+            finally { if (dec != null) dec.Dispose(); timeEndPeriod(1); }
         }
 
         /// <summary>풀린 NV12 화면을 그리는 중이 아닌 칸에 BGRA로 바꿔 넣고, 그리기가 비어 있으면 바로 넘긴다.
@@ -487,7 +489,7 @@ namespace Ixlaren
             w = Math.Min(w, dec.W > 0 ? dec.W : w); h = Math.Min(h, planeH);
             if (w <= 0 || h <= 0) return;
             int slot;
-            lock (_showLock) slot = (_busy == 0) ? 1 : 0;
+            lock (_showLock) { slot = (_busy == 0) ? 1 : 0; if (_pend == slot) _pend = -1; }   // 바꿔 넣는 칸을 Release가 그리지 않도록
             if (_bgra[slot] == null || _bgra[slot].Length != w * h * 4) _bgra[slot] = new byte[w * h * 4];
             Yuv.Nv12ToBgra(ptr, pitch, planeH, w, h, _bgra[slot]);
             lock (_showLock)

@@ -350,9 +350,9 @@ namespace Ixlaren
                     lastEncoded = sw.ElapsedMilliseconds;
                     if (enc.Bitrate != _bitrate) enc.SetBitrate(_bitrate);
                     Yuv.BgraToNv12(bgra, stride, encW, encH, nv12);
-                    // Cleared before encoding, so a key request that arrives during encoding is
-                    // kept for the next frame.
-                    _keyWanted = false;
+                    // Cleared before encoding and only when this frame answers it, so a key request
+                    // that arrives after the read above or during encoding is kept for the next frame.
+                    if (wantKey) _keyWanted = false;
                     frames.Clear();
                     try { enc.Encode(nv12, wantKey, frames, sw.Elapsed.Ticks); }
                     catch (Exception e)

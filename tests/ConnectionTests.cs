@@ -105,6 +105,12 @@ namespace Ixlaren.Tests
                 string text;
                 Assert.True(clip.TryTake(out text, 10000));
                 Assert.Equal("복사한 글 ✓", text);
+
+                // 종류 0 은 없는 종류다 — 크기 제한을 건너 메모리에 쌓이지 않도록 받지 않는다
+                var start = new byte[16]; start[0] = 10; start[1] = 99; start[6] = 3;
+                var data = new byte[16]; data[0] = 11; data[1] = 99; data[13] = (byte)'a'; data[14] = (byte)'b'; data[15] = (byte)'c';
+                xb.OnBinary(start); xb.OnBinary(data);
+                Assert.Empty(clip);
             });
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Serialization.Json;
 using Xunit;
 
@@ -63,6 +64,27 @@ namespace Ixlaren.Tests
                 Assert.Null(Payload.Read(Path.Combine(dir, "missing.exe")));
             }
             finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void UnreadableSettingsFileIsKeptWhenSaveWritesOverIt()
+        {
+            string file = Path.Combine(DataStore.Dir, "ixlaren.json");
+            var cache = typeof(DataStore).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static);
+            Directory.CreateDirectory(DataStore.Dir);
+            File.WriteAllText(file, "{ \"Book\": [ 깨진");
+            try
+            {
+                cache.SetValue(null, null);
+                Assert.Empty(DataStore.Load().Book);
+                Assert.Null(DataStore.Save());
+                Assert.Equal("{ \"Book\": [ 깨진", File.ReadAllText(file + ".bad"));
+            }
+            finally
+            {
+                cache.SetValue(null, null);
+                File.Delete(file); File.Delete(file + ".bad");
+            }
         }
 
         [Fact]

@@ -144,7 +144,7 @@ namespace Ixlaren.Tests
             });
         }
 
-        // 인증된 두 세션 위에 양쪽 Transfers 를 MainWindow.3 의 OnBinary 처럼 잇는다
+        // 인증된 두 세션 위에 양쪽 Transfers 를 MainWindow.Connect 의 OnBinary 처럼 잇는다
         static void WithTransfers(int size, Action<Transfers, Transfers, string, string> body)
         {
             string dir = Path.Combine(Path.GetTempPath(), "ixlaren-xfer-" + Path.GetRandomFileName());

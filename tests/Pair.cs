@@ -35,7 +35,7 @@ namespace Ixlaren.Tests
             if (!Task.WaitAll(new Task[] { a, b }, 60000) || !a.Result || !b.Result) throw new Exception("연결 안 됨");
         }
 
-        // MainWindow.4 의 HI → AUTH → OK 를 그대로 밟고 양쪽에 암호를 건다. 보는 쪽이 쓴 암호를 돌려준다
+        // MainWindow.Messages 의 HI → AUTH → OK 를 그대로 밟고 양쪽에 암호를 건다. 보는 쪽이 쓴 암호를 돌려준다
         public bool Handshake(string hostPass, string viewerPass)
         {
             string nonce = Auth.NewNonce();

@@ -70,10 +70,10 @@ namespace Ixlaren
             bool helper = Array.IndexOf(e.Args, "--helper") >= 0 || Array.IndexOf(e.Args, "--system") >= 0;
 
             // 창을 띄우기 전에 단일 실행부터 확인한다. 뜨고 나서 아니라고 할 수는 없다.
-            bool neighbor = JustUpdated || Array.IndexOf(e.Args, "--code") >= 0;
-            // Helper starts skip the check entirely. An update or --code start asks to be treated
-            // as a neighbour, so it is not turned away like a plain second copy.
-            if (!helper && !SingleInstance.Claim(neighbor)) { Environment.Exit(0); return; }
+            bool wait = JustUpdated || Array.IndexOf(e.Args, "--code") >= 0;
+            // Helper starts skip the check entirely. An update or --code start waits for the old
+            // copy to leave, so it is not turned away like a plain second copy.
+            if (!helper && !SingleInstance.Claim(wait)) { Environment.Exit(0); return; }
 
             Perf.NoThrottle();
 

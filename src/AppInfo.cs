@@ -63,7 +63,7 @@ namespace Ixlaren
         // 켜진 어댑터의 IPv4 주소. 버추얼머신 같은 가상 어댑터 주소는 맨 뒤로.
         public static List<string> LocalIPv4()
         {
-            var real = new List<string>(); var vend = new List<string>();
+            var real = new List<string>(); var virtualAddrs = new List<string>();
             try
             {
                 foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
@@ -83,14 +83,14 @@ namespace Ixlaren
                         // Link-local and loopback addresses cannot be reached from another PC, so
                         // they are left out.
                         if (s.StartsWith("169.254.") || s.StartsWith("127.")) continue;
-                        (virt ? vend : real).Add(s);
+                        (virt ? virtualAddrs : real).Add(s);
                     }
                 }
             }
             catch { }
             // Real adapters come first, so callers that take the first entry get a reachable
             // address when there is one.
-            real.AddRange(vend);
+            real.AddRange(virtualAddrs);
             return real;
         }
 

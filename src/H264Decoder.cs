@@ -369,8 +369,8 @@ namespace Ixlaren
                     // The fallback assumes tightly packed NV12, so the pitch is W. The plane
                     // height is worked out from length: curLen*2/3/W, for example 3110400*2/3/1920
                     // = 1080.
-                    int pitch = W > 0 ? curLen * 2 / 3 / W : H;
-                    onFrame(data2, W, Math.Max(H, pitch));
+                    int planeH = W > 0 ? curLen * 2 / 3 / W : H;
+                    onFrame(data2, W, Math.Max(H, planeH));
                 }
                 finally { Com.F<FnV>(buf, 4).Invoke(buf); }
             }

@@ -105,8 +105,8 @@ namespace Ixlaren
             try {
                 Marshal.StructureToPtr(new MF.RegisterTypeInfo { Major = MF.MediaType_Video, Sub = MF.VideoFormat_H264 }, inType, false);
                 // 하드웨어 + 정렬/거르기
-                var n = MF.MFTEnumEx(MF.CATEGORY_VIDEO_ENCODER, 0x44, IntPtr.Zero, inType, out var ptr, out int count);
-                if (n < 0 || ptr == IntPtr.Zero) yield break;
+                var hr = MF.MFTEnumEx(MF.CATEGORY_VIDEO_ENCODER, 0x44, IntPtr.Zero, inType, out var ptr, out int count);
+                if (hr < 0 || ptr == IntPtr.Zero) yield break;
                 for (int i = 0; i < count; i++) _pending.Add(Marshal.ReadIntPtr(ptr, i * IntPtr.Size));
                 // Only the array is freed here; each activate pointer now belongs to _pending
                 // until it is yielded or released.

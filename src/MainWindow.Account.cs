@@ -293,10 +293,10 @@ public partial class MainWindow : Window
             }
             var pcMenu = new ContextMenu();
             // 깨울 수 있는 PC면 켜기 메뉴를 먼저 단다.
-            var helper = me ? null : WakeFor(pc.Code);
-            if (helper != null)
+            var wake = me ? null : WakeFor(pc.Code);
+            if (wake != null)
             {
-                AddWolItems(pcMenu, helper);
+                AddWolItems(pcMenu, wake);
                 pcMenu.Items.Add(new Separator());
                 g.ToolTip = "오른쪽 클릭: 켜기 · 이름 바꾸기 · 목록에서 빼기";
             }

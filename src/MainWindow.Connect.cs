@@ -441,9 +441,9 @@ namespace Ixlaren
                 var stay = _retries > 0 || DateTime.UtcNow < _waitUntil;
                 // Without tunnel support the peer cannot use the outside path, so the message asks
                 // for an update instead of suggesting a later retry.
-                bool viaServer = !_session.PeerTunnel;    // 상대가 '밖에서 쓰기' 길을 못 쓰는 예전 버전
-                EndSession("StErr", viaServer ? "연결하지 못했습니다. 상대 PC의 리모를 새 버전으로 바꾸면 밖에서도 이어질 수 있어요." : "연결하지 못했습니다. 잠시 뒤 다시 해 주세요.", stay);
-                if (!stay) MessageDialog.Show(IsVisible ? this : null, "연결하지 못했어요", "상대 PC에서 리모가 켜져 있는지 먼저 확인해 주세요.\n\n" + (viaServer ? "상대 PC의 리모가 예전 버전이라 밖으로 돌아가는 길을 쓸 수 없어요. 상대 PC의 리모를 새 버전으로 바꾼 뒤 다시 해 주세요." : "지금은 밖에서 연결할 수 없어요. 잠시 뒤 다시 해 주세요."));
+                bool peerNoTunnel = !_session.PeerTunnel;    // 상대가 '밖에서 쓰기' 길을 못 쓰는 예전 버전
+                EndSession("StErr", peerNoTunnel ? "연결하지 못했습니다. 상대 PC의 리모를 새 버전으로 바꾸면 밖에서도 이어질 수 있어요." : "연결하지 못했습니다. 잠시 뒤 다시 해 주세요.", stay);
+                if (!stay) MessageDialog.Show(IsVisible ? this : null, "연결하지 못했어요", "상대 PC에서 리모가 켜져 있는지 먼저 확인해 주세요.\n\n" + (peerNoTunnel ? "상대 PC의 리모가 예전 버전이라 밖으로 돌아가는 길을 쓸 수 없어요. 상대 PC의 리모를 새 버전으로 바꾼 뒤 다시 해 주세요." : "지금은 밖에서 연결할 수 없어요. 잠시 뒤 다시 해 주세요."));
                 return;
             }
 

@@ -768,8 +768,8 @@ namespace Ixlaren
                 if (cmd == "VS" && _viewer != null)
                 {
                     string[] parts = arg.Split(' ');
-                    if (parts.Length == 2 && int.TryParse(parts[0], out int first) && int.TryParse(parts[1], out int second))
-                        _viewer.SetSenderStats(first, second);
+                    if (parts.Length == 2 && int.TryParse(parts[0], out int fps) && int.TryParse(parts[1], out int kbps))
+                        _viewer.SetSenderStats(fps, kbps);
                     return;
                 }
                 if (cmd == "Q" && _viewer != null)

@@ -40,8 +40,8 @@ namespace Ixlaren
             // touching the new session's box.
             x.ClipReceived += t => Dispatcher.BeginInvoke(() => { if (_xfer == x) { _clip.SetText(t); Log.Write($"클립보드 받음 {t.Length}자"); } });
             x.ImageReceived += png => Dispatcher.BeginInvoke(() => { if (_xfer == x) { _clip.SetImage(png); Log.Write($"클립보드 그림 받음 {png.Length / 1024}KB"); } });
-            x.Progress += (out_, id, name, done, total, rate, paused, left) =>
-                Dispatcher.BeginInvoke(() => { if (_xfer == x) CurrentBox()?.Update(out_, id, name, done, total, rate, paused, left); });
+            x.Progress += (outgoing, id, name, done, total, rate, paused, left) =>
+                Dispatcher.BeginInvoke(() => { if (_xfer == x) CurrentBox()?.Update(outgoing, id, name, done, total, rate, paused, left); });
             x.ConflictAsked += (id, name, existing, incoming, left) =>
                 Dispatcher.BeginInvoke(() =>
                 {

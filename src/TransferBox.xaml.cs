@@ -14,7 +14,7 @@ namespace Ixlaren
         private DateTime _lastUpdate;
         private bool _outgoing, _paused;
         private uint _id;
-        private string _doneFolder;
+        private string _doneFile;
 
         public string OutgoingDest = "바탕 화면";
 
@@ -108,7 +108,7 @@ namespace Ixlaren
             Bar.Width = 314;
             Bar.Background = (Brush)FindResource("StOk");
             Buttons.Visibility = Visibility.Collapsed;
-            _doneFolder = path;
+            _doneFile = path;
             DoneButtons.Visibility = Visibility.Visible;
             // The arrival panel stays up longer (8 s) so the open-folder button can be reached.
             _hide.Interval = TimeSpan.FromSeconds(8);
@@ -119,10 +119,10 @@ namespace Ixlaren
         {
             try
             {
-                // _doneFolder holds a file path, so it is checked with File.Exists, and explorer
+                // _doneFile holds a file path, so it is checked with File.Exists, and explorer
                 // selects that file. Failures to launch are swallowed.
-                if (_doneFolder != null && File.Exists(_doneFolder))
-                    Process.Start("explorer.exe", "/select,\"" + _doneFolder + "\"");
+                if (_doneFile != null && File.Exists(_doneFile))
+                    Process.Start("explorer.exe", "/select,\"" + _doneFile + "\"");
             }
             catch { }
         }

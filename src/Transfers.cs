@@ -254,21 +254,21 @@ namespace Ixlaren
             {
                 if (_cancelOut) { RaiseFailed(o, "취소함"); return; }
                 bool paused = _pausedByMe || _pausedByPeer;
-                long twa;
-                lock (_lock) twa = _acked;
-                if (twa >= o.Total) break;
-                if (twa != stalledAcked || paused)
+                long acked;
+                lock (_lock) acked = _acked;
+                if (acked >= o.Total) break;
+                if (acked != stalledAcked || paused)
                 {
-                    stalledAcked = twa; lastProgress = DateTime.UtcNow;
-                    if (o.Kind == KindFile) RaiseProgress(true, id, o.Name, twa, o.Total, paused ? 0 : rate.Add(twa), paused, FilesWaiting());
+                    stalledAcked = acked; lastProgress = DateTime.UtcNow;
+                    if (o.Kind == KindFile) RaiseProgress(true, id, o.Name, acked, o.Total, paused ? 0 : rate.Add(acked), paused, FilesWaiting());
                 }
                 if (paused) { _ackEvent.WaitOne(500); continue; }   // 정지 중에는 재전송도 하지 않는다
                 if ((DateTime.UtcNow - lastProgress).TotalSeconds > GiveUpSec)
                 { RaiseFailed(o, "전송이 멈춤"); SendSimple(T_ABORT, id); return; }
 
                 // 창이 찼으면 줄어들 때까지 이 파일의 보내기는 멈춘다.
-                if (sent < twa) sent = twa;                  // 받는 쪽이 받았다고 한 곳까지는 보낸 것으로 친다
-                while (sent < o.Total && sent - twa < (long)Window * chunk && !_cancelOut)
+                if (sent < acked) sent = acked;                  // 받는 쪽이 받았다고 한 곳까지는 보낸 것으로 친다
+                while (sent < o.Total && sent - acked < (long)Window * chunk && !_cancelOut)
                 {
                     o.Data.Position = sent;
                     int n = o.Data.Read(buf, 0, (int)Math.Min(chunk, o.Total - sent));
@@ -377,8 +377,8 @@ namespace Ixlaren
                 case T_ACK:
                 {
                     if (p.Length < 13) break;
-                    long twa = BitConverter.ToInt64(p, 5);
-                    lock (_lock) { if (id != _curId) break; _started = true; if (twa > _acked) _acked = twa; }
+                    long acked = BitConverter.ToInt64(p, 5);
+                    lock (_lock) { if (id != _curId) break; _started = true; if (acked > _acked) _acked = acked; }
                     _ackEvent.Set(); break;
                 }
                 case T_CHOOSE:

@@ -137,15 +137,15 @@ namespace Ixlaren
         /// <summary>화면을 다 그렸음. 기다리던 화면이 있으면 이어서 넘긴다.</summary>
         public void Release()
         {
-            int shownH, sw, shh;
+            int slot, width, height;
             lock (_showLock)
             {
                 _busy = -1;
                 if (_pend < 0) return;
-                shownH = _pend; sw = _pw; shh = _ph; _pend = -1;
-                _busy = shownH;
+                slot = _pend; width = _pw; height = _ph; _pend = -1;
+                _busy = slot;
             }
-            var h = FrameReady; if (h != null) h(sw, shh, _bgra[shownH]); else _busy = -1;
+            var h = FrameReady; if (h != null) h(width, height, _bgra[slot]); else _busy = -1;
         }
 
         /// <summary>
@@ -164,9 +164,9 @@ namespace Ixlaren
             if (cn == 0 || idx >= cn) return;
             lock (_lock)
             {
-                var now1 = DateTime.UtcNow;
-                double gap = _lastAny == DateTime.MinValue ? 0 : (now1 - _lastAny).TotalMilliseconds;
-                _lastAny = now1;
+                var now = DateTime.UtcNow;
+                double gap = _lastAny == DateTime.MinValue ? 0 : (now - _lastAny).TotalMilliseconds;
+                _lastAny = now;
                 if (gap > 60 && gap < 3000)
                 {
                     try { Log.Write("고화질 조각 사이 빈 시간 " + gap.ToString("0") + "ms (화면 " + frame + ")"); } catch { }
@@ -178,7 +178,7 @@ namespace Ixlaren
                     if (!_lateLogged)
                     {
                         _lateLogged = true;
-                        try { Log.Write("고화질 늦게 온 조각 — 끊김 " + (now1 - _lastLose).TotalMilliseconds.ToString("0") +
+                        try { Log.Write("고화질 늦게 온 조각 — 끊김 " + (now - _lastLose).TotalMilliseconds.ToString("0") +
                             "ms 뒤 · 화면 " + frame + " 조각 " + idx + "/" + cn); } catch { }
                     }
                     return;
@@ -445,14 +445,14 @@ namespace Ixlaren
                     if (!show) _skipped++;
                     try
                     {
-                        var swD = System.Diagnostics.Stopwatch.GetTimestamp();
+                        var t0 = System.Diagnostics.Stopwatch.GetTimestamp();
                         if (f.Key) dec.Flush();
                         bool got = false;
                         dec.Decode(data, (ptr, pitch, planeH) => { got = true; if (show) Show(ptr, pitch, planeH, w, h, dec); });
                         if (got) nothing = 0;
                         else if (dec.Hardware && ++nothing > 30)
                             throw new InvalidOperationException("하드웨어 풀기가 화면을 안 내놓음");
-                        int ms = (int)((System.Diagnostics.Stopwatch.GetTimestamp() - swD) * 1000 / System.Diagnostics.Stopwatch.Frequency);
+                        int ms = (int)((System.Diagnostics.Stopwatch.GetTimestamp() - t0) * 1000 / System.Diagnostics.Stopwatch.Frequency);
                         if (ms > 5000) ms = 0;
                         if (f.Key) { if (ms > _decKey) _decKey = ms; }
                         else { _decSum += ms; _decN++; if (ms > _decMax) _decMax = ms; }

@@ -45,16 +45,16 @@ namespace Ixlaren
                     + "$r=W ([Windows.Security.Credentials.UI.UserConsentVerifier]::RequestVerificationAsync([string]$env:VERIFY_REASON)) "
                     + "([Windows.Security.Credentials.UI.UserConsentVerificationResult]);"
                     + "\"$r\"";
-                ProcessStartInfo ps2 = new ProcessStartInfo("powershell.exe",
+                ProcessStartInfo psi = new ProcessStartInfo("powershell.exe",
                     "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand "
                     + Convert.ToBase64String(Encoding.Unicode.GetBytes(ps)));
-                ps2.UseShellExecute = false; ps2.CreateNoWindow = true;
-                ps2.RedirectStandardOutput = true;
-                ps2.StandardOutputEncoding = Encoding.UTF8;
+                psi.UseShellExecute = false; psi.CreateNoWindow = true;
+                psi.RedirectStandardOutput = true;
+                psi.StandardOutputEncoding = Encoding.UTF8;
                 // The reason text is passed through an environment variable, so it is never placed
                 // inside the script text or the command line.
-                ps2.EnvironmentVariables["VERIFY_REASON"] = reason ?? "";
-                using (Process p = Process.Start(ps2))
+                psi.EnvironmentVariables["VERIFY_REASON"] = reason ?? "";
+                using (Process p = Process.Start(psi))
                 {
                     string outp = p.StandardOutput.ReadToEnd();
                     // ReadToEnd already returned at end of output; this only reaps the process,

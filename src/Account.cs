@@ -159,8 +159,8 @@ namespace Ixlaren
             // Quotes, backslashes and control characters are escaped, so an id, name or code
             // cannot break out of the JSON string. Null becomes "".
             var sb = new StringBuilder("\"");
-            string v = s ?? "";
-            foreach (char c in v)
+            foreach (char c in s ?? "")
+
             {
                 if (c == '"' || c == '\\') sb.Append('\\').Append(c);
                 else if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));

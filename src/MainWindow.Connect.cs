@@ -644,7 +644,8 @@ namespace Ixlaren
 
         private void StartVideo(int monitor)
         {
-            var v = new VideoSender(_session); v.MonitorIndex = monitor; v.ViewerHz = _viewerHz; v.AllowRelay = _relayVideoOk; var vs = v;
+            var vs = new VideoSender(_session); vs.MonitorIndex = monitor; vs.ViewerHz = _viewerHz; vs.AllowRelay = _relayVideoOk;
+
             // 앞의 송신기가 잰 속도가 있으면 이어 씀
             var old = _sender as VideoSender;
             // A bitrate measured by the previous video sender is carried over, so a restart does

@@ -281,8 +281,8 @@ namespace Ixlaren
         private void HostInput(string body)
         {
             // Every injected line gets a rising number so repeats can be told apart.
-            string line = Interlocked.Increment(ref _keySeq) + " " + body;
-            HostInputRaw(line);
+            HostInputRaw(Interlocked.Increment(ref _keySeq) + " " + body);
+
         }
 
         private void HostInputRaw(string arg)

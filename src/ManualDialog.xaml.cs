@@ -199,13 +199,13 @@ namespace Ixlaren
 
         private Button SmallButton(string text)
         {
-            var btn = new Button
+            return new Button
             {
                 Content = text, Style = (Style)FindResource("SecondaryButton"), Height = 36, FontSize = 13,
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0),
                 Template = MakeSmallTemplate()
             };
-            return btn;
+
         }
 
         /// <summary>

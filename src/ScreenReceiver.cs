@@ -115,8 +115,8 @@ namespace Ixlaren {
 		private void Decode(int x, int y, int w, int h, byte[] jpg) {
 			try {
 				using(var ms = new MemoryStream(jpg)) {
-					var frame = new JpegBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-					BitmapSource src = frame;
+					BitmapSource src = new JpegBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+
 					if(src.Format != PixelFormats.Bgr32) src = new FormatConvertedBitmap(src, PixelFormats.Bgr32, null, 0);
 					// Copies no more than the declared tile size, even if the decoded image is
 					// larger.

@@ -655,8 +655,7 @@ namespace Ixlaren
                 var unit = new byte[count + 1];
                 unit[0] = 1;
                 Buffer.BlockCopy(payload, offset, unit, 1, count);
-                var env = c.Seal(unit, 0, unit.Length);
-                SendFrame(env); return;
+                SendFrame(c.Seal(unit, 0, unit.Length)); return;
             }
             var p = new byte[count];
             Buffer.BlockCopy(payload, offset, p, 0, count);
@@ -716,9 +715,9 @@ namespace Ixlaren
                 var unit = new byte[plain.Length + 1];
                 unit[0] = 0;
                 Buffer.BlockCopy(plain, 0, unit, 1, plain.Length);
-                var env = c.Seal(unit, 0, unit.Length);
-                SendFrame(env);
+                SendFrame(c.Seal(unit, 0, unit.Length));
                 return;
+
             }
             SendPlain(payload);
         }

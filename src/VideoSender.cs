@@ -131,7 +131,6 @@ namespace Ixlaren
                 // 잃음이면 25%, 풀기 느림이면 15%, 핑 늘어남이면 10% 낮춤.
                 // 8초 동안 낮춘 적이 없으면 2초마다 10%씩 올림.
                 DateTime now = DateTime.UtcNow;
-                int before = _bitrate;
                 bool slow = p.Length >= 6 && (p[5] & 2) != 0;
                 bool pingUp = p.Length >= 6 && (p[5] & 4) != 0;
                 // Only the strongest cause applies, in the order loss, slow decoding, rising ping.
@@ -290,7 +289,8 @@ namespace Ixlaren
                         {
                             // 캡처가 끊김: 잠깐 쉬고 다시 열어 봄.
                             dx.Dispose(); dx = null; System.Threading.Thread.Sleep(200);
-                            string why2; dx = DxgiCapture.Open(Monitors.Get(capturedMon), out why2);
+                            dx = DxgiCapture.Open(Monitors.Get(capturedMon), out _);
+
                             if (dx == null) { dxgi = false; _refresh = true; continue; }   // 정말 다시 못 만들 때만 GDI로
                             // A reopened capture at a different size cannot reuse the encoder or
                             // buffers, so a full rebuild is requested.

@@ -64,7 +64,7 @@ namespace Ixlaren
 
             // Remembered for the whole process so later code can tell that this start came right
             // after an update.
-            JustUpdated = Array.IndexOf(e.Args, "--updated") >= 0;
+            JustUpdated = Array.IndexOf(e.Args, UpdateService.UpdatedArg) >= 0;
 
             // 도우미는 부팅할 때마다 켜지는 별개의 몸이다. 단일 실행 확인에서 뺀다.
             bool helper = Array.IndexOf(e.Args, "--helper") >= 0 || Array.IndexOf(e.Args, "--system") >= 0;

@@ -186,12 +186,12 @@ namespace Ixlaren
         {
             IntPtr attr;
             int aware = 0;
-            if (Com.F<FnOutP>(_t, 8).Invoke(_t, out attr) >= 0 && attr != IntPtr.Zero) // GetAttributes
+            if (Com.F<FnOutP>(_t, MF.T_GetAttributes).Invoke(_t, out attr) >= 0 && attr != IntPtr.Zero) // GetAttributes
             {
                 try
                 {
                     Guid g = SA_D3D11_AWARE;
-                    if (Com.F<FnGuidOutI>(attr, 7).Invoke(attr, ref g, out aware) < 0) aware = 0; // GetUINT32
+                    if (Com.F<FnGuidOutI>(attr, MF.A_GetUINT32).Invoke(attr, ref g, out aware) < 0) aware = 0; // GetUINT32
                 }
                 finally { Com.Release(ref attr); }
             }
@@ -218,14 +218,14 @@ namespace Ixlaren
             Com.Check(Com.F<FnPI>(_mgr, 7).Invoke(_mgr, _dev, token), "그래픽 장치 연결"); // ResetDevice
             // The manager must be handed over before the media types are set, so that output
             // negotiation can take GPU surfaces into account.
-            Com.Check(Com.F<FnIP>(_t, 23).Invoke(_t, MSG_SET_D3D_MANAGER, _mgr), "디코더에 그래픽 장치 넘기기");
+            Com.Check(Com.F<FnIP>(_t, MF.T_ProcessMessage).Invoke(_t, MSG_SET_D3D_MANAGER, _mgr), "디코더에 그래픽 장치 넘기기");
             Hardware = true;
         }
 
         private void Init()
         {
             IntPtr attr;
-            if (Com.F<FnOutP>(_t, 8).Invoke(_t, out attr) >= 0 && attr != IntPtr.Zero)
+            if (Com.F<FnOutP>(_t, MF.T_GetAttributes).Invoke(_t, out attr) >= 0 && attr != IntPtr.Zero)
             {
                 // Low latency is a hint. If the property is refused, decoding continues without
                 // it.
@@ -242,11 +242,11 @@ namespace Ixlaren
             // The input size is left at 0, and the real size is learned from the stream and
             // through STREAM_CHANGE.
             IntPtr inType = MF.VideoType(MF.VideoFormat_H264, 0, 0, 0);
-            try { Com.Check(Com.F<FnIPI>(_t, 15).Invoke(_t, 0, inType, 0), "디코더 입력 형식"); } // SetInputType
+            try { Com.Check(Com.F<FnIPI>(_t, MF.T_SetInputType).Invoke(_t, 0, inType, 0), "디코더 입력 형식"); } // SetInputType
             finally { Com.Release(ref inType); }
             SetOutputNv12();
-            Com.F<FnIP>(_t, 23).Invoke(_t, MF.MSG_BEGIN_STREAMING, IntPtr.Zero);
-            Com.F<FnIP>(_t, 23).Invoke(_t, MF.MSG_START_OF_STREAM, IntPtr.Zero);
+            Com.F<FnIP>(_t, MF.T_ProcessMessage).Invoke(_t, MF.MSG_BEGIN_STREAMING, IntPtr.Zero);
+            Com.F<FnIP>(_t, MF.T_ProcessMessage).Invoke(_t, MF.MSG_START_OF_STREAM, IntPtr.Zero);
         }
 
         // 출력 형식 중 NV12를 찾아 정한다.
@@ -258,14 +258,14 @@ namespace Ixlaren
             for (; ; i++)
             {
                 IntPtr t;
-                int h = Com.F<FnIIOutP>(_t, 14).Invoke(_t, 0, i, out t); // GetOutputAvailableType
+                int h = Com.F<FnIIOutP>(_t, MF.T_GetOutputAvailableType).Invoke(_t, 0, i, out t); // GetOutputAvailableType
                 if (h < 0) throw new ComFail(h, "디코더 출력 형식(NV12) 찾기");
                 try
                 {
                     Guid sub;
                     if (MF.TryGuid(t, MF.MT_SUBTYPE, out sub) && sub == MF.VideoFormat_NV12)
                     {
-                        Com.Check(Com.F<FnIPI>(_t, 16).Invoke(_t, 0, t, 0), "디코더 출력 형식"); // SetOutputType
+                        Com.Check(Com.F<FnIPI>(_t, MF.T_SetOutputType).Invoke(_t, 0, t, 0), "디코더 출력 형식"); // SetOutputType
                         long f;
                         // MT_FRAME_SIZE packs width in the high 32 bits and height in the low 32.
                         // For example, 0x0000078000000438 gives 1920x1080.
@@ -276,7 +276,7 @@ namespace Ixlaren
                 finally { Com.Release(ref t); }
             }
             MF.OutputStreamInfo si;
-            Com.Check(Com.F<MF.FnStreamInfoOut>(_t, 7).Invoke(_t, 0, out si), "디코더 출력 정보");
+            Com.Check(Com.F<MF.FnStreamInfoOut>(_t, MF.T_GetOutputStreamInfo).Invoke(_t, 0, out si), "디코더 출력 정보");
             _provides = (si.Flags & (MF.OUT_PROVIDES_SAMPLES | MF.OUT_CAN_PROVIDE_SAMPLES)) != 0;
             // When the decoder does not supply samples, each caller sample must hold at least one
             // NV12 frame. For 1920x1080 that is 3,110,400 bytes.
@@ -291,13 +291,13 @@ namespace Ixlaren
             _time += 166666;
             try
             {
-                int h = Com.F<FnIPI>(_t, 24).Invoke(_t, 0, sample, 0); // ProcessInput
+                int h = Com.F<FnIPI>(_t, MF.T_ProcessInput).Invoke(_t, 0, sample, 0); // ProcessInput
                 // If input is refused, pending output is drained first and the sample is offered
                 // one more time. A second refusal is thrown.
                 if (h == MF.E_NOTACCEPTING)
                 {
                     Drain(onFrame);
-                    h = Com.F<FnIPI>(_t, 24).Invoke(_t, 0, sample, 0);
+                    h = Com.F<FnIPI>(_t, MF.T_ProcessInput).Invoke(_t, 0, sample, 0);
                 }
                 Com.Check(h, "디코더 입력");
                 Drain(onFrame);
@@ -307,7 +307,7 @@ namespace Ixlaren
 
         public void Flush()
         {
-            try { Com.F<FnIP>(_t, 23).Invoke(_t, MF.MSG_FLUSH, IntPtr.Zero); } catch { }
+            try { Com.F<FnIP>(_t, MF.T_ProcessMessage).Invoke(_t, MF.MSG_FLUSH, IntPtr.Zero); } catch { }
         }
 
         private void Drain(FrameHandler onFrame)
@@ -319,7 +319,7 @@ namespace Ixlaren
                 MF.OutputDataBuffer buf = new MF.OutputDataBuffer();
                 if (!_provides) buf.Sample = MF.EmptySample(_outSize); // 디코더가 내주면 만들지 않는다
                 int status;
-                int h = Com.F<MF.FnProcessOutput>(_t, 25).Invoke(_t, 0, 1, ref buf, out status);
+                int h = Com.F<MF.FnProcessOutput>(_t, MF.T_ProcessOutput).Invoke(_t, 0, 1, ref buf, out status);
                 try
                 {
                     if (h == MF.E_NEED_MORE_INPUT) break;
@@ -340,7 +340,7 @@ namespace Ixlaren
         private void Deliver(IntPtr sample, FrameHandler onFrame)
         {
             IntPtr buf;
-            Com.Check(Com.F<FnIOutP>(sample, 40).Invoke(sample, 0, out buf), "결과 버퍼"); // GetBufferByIndex
+            Com.Check(Com.F<FnIOutP>(sample, MF.S_GetBufferByIndex).Invoke(sample, 0, out buf), "결과 버퍼"); // GetBufferByIndex
             try
             {
                 IntPtr m2d = Com.QI(buf, MF.IID_IMF2DBuffer);
@@ -349,7 +349,7 @@ namespace Ixlaren
                     try
                     {
                         IntPtr data; int pitch;
-                        if (Com.F<MF.FnLock2D>(m2d, 3).Invoke(m2d, out data, out pitch) >= 0)
+                        if (Com.F<MF.FnLock2D>(m2d, MF.B2_Lock2D).Invoke(m2d, out data, out pitch) >= 0)
                         {
                             try
                             {
@@ -357,13 +357,13 @@ namespace Ixlaren
                                 // padded past W.
                                 if (pitch > 0) { onFrame(data, pitch, H); return; }
                             }
-                            finally { Com.F<FnV>(m2d, 4).Invoke(m2d); }
+                            finally { Com.F<FnV>(m2d, MF.B2_Unlock2D).Invoke(m2d); }
                         }
                     }
                     finally { Com.Release(ref m2d); }
                 }
                 IntPtr data2; int maxLen, curLen;
-                Com.Check(Com.F<MF.FnLock>(buf, 3).Invoke(buf, out data2, out maxLen, out curLen), "결과 잠금");
+                Com.Check(Com.F<MF.FnLock>(buf, MF.B_Lock).Invoke(buf, out data2, out maxLen, out curLen), "결과 잠금");
                 try
                 {
                     // The fallback assumes tightly packed NV12, so the pitch is W. The plane
@@ -372,7 +372,7 @@ namespace Ixlaren
                     int planeH = W > 0 ? curLen * 2 / 3 / W : H;
                     onFrame(data2, W, Math.Max(H, planeH));
                 }
-                finally { Com.F<FnV>(buf, 4).Invoke(buf); }
+                finally { Com.F<FnV>(buf, MF.B_Unlock).Invoke(buf); }
             }
             finally { Com.Release(ref buf); }
         }

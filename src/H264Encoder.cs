@@ -58,7 +58,7 @@ namespace Ixlaren
                         var tid = MF.IID_IMFTransform;
                         // Activation is tried on every hardware encoder because one that is listed
                         // may still fail to start; on failure the next is tried.
-                        Com.Check(Com.F<FnGuidOutP>(act, 33)(act, ref tid, out var obj), "압축기 켜기");
+                        Com.Check(Com.F<FnGuidOutP>(act, MF.Act_ActivateObject)(act, ref tid, out var obj), "압축기 켜기");
                         enc._t = obj;
                         enc.Name = MF.TryString(act, MF.FRIENDLY_NAME) ?? "하드웨어";
                         enc.Hardware = true;
@@ -129,7 +129,7 @@ namespace Ixlaren
         }
 
         void Init(int bitrate) {
-            if (Com.F<FnOutP>(_t, 8)(_t, out var attrs) >= 0 && attrs != IntPtr.Zero) {
+            if (Com.F<FnOutP>(_t, MF.T_GetAttributes)(_t, out var attrs) >= 0 && attrs != IntPtr.Zero) {
                 try {
                     // Async hardware encoders refuse calls until unlocked, so a missing attribute
                     // store is fatal for them but tolerated for software.
@@ -169,7 +169,7 @@ namespace Ixlaren
                 try {
                     MF.SetU32(outType, MF.MT_AVG_BITRATE, bitrate);
                     MF.SetU32(outType, MF.MT_MPEG2_PROFILE, profile);
-                    hr = Com.F<FnIPI>(_t, 16)(_t, 0, outType, 0);
+                    hr = Com.F<FnIPI>(_t, MF.T_SetOutputType)(_t, 0, outType, 0);
                 } finally {
                     Com.Release(ref outType);
                 }
@@ -180,28 +180,28 @@ namespace Ixlaren
             // The output type is set before the input type, and both before streaming starts.
             var inType = MF.VideoType(MF.VideoFormat_NV12, W, H, Fps);
             try {
-                Com.Check(Com.F<FnIPI>(_t, 15)(_t, 0, inType, 0), "압축 입력 형식(NV12)");
+                Com.Check(Com.F<FnIPI>(_t, MF.T_SetInputType)(_t, 0, inType, 0), "압축 입력 형식(NV12)");
             } finally {
                 Com.Release(ref inType);
             }
 
             ReadStreamInfo();
             ReadSequenceHeader();
-            Com.F<FnIP>(_t, 23)(_t, MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero);
-            Com.F<FnIP>(_t, 23)(_t, MFT_MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero);
+            Com.F<FnIP>(_t, MF.T_ProcessMessage)(_t, MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero);
+            Com.F<FnIP>(_t, MF.T_ProcessMessage)(_t, MFT_MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero);
         }
 
         void ReadStreamInfo() {
-            Com.Check(Com.F<MF.FnStreamInfoOut>(_t, 7)(_t, 0, out MF.OutputStreamInfo info), "출력 정보");
+            Com.Check(Com.F<MF.FnStreamInfoOut>(_t, MF.T_GetOutputStreamInfo)(_t, 0, out MF.OutputStreamInfo info), "출력 정보");
             // 압축기가 출력 샘플을 스스로 마련하는지
-            _provides = (info.Flags & 0x300) != 0;
+            _provides = (info.Flags & (MF.OUT_PROVIDES_SAMPLES | MF.OUT_CAN_PROVIDE_SAMPLES)) != 0;
             // The buffer is never smaller than one raw NV12 frame, e.g. 1920x1080 gives 3110400
             // bytes.
             _outSize = Math.Max(info.Size, W * H * 3 / 2);
         }
 
         void ReadSequenceHeader() {
-            if (Com.F<FnIOutP>(_t, 18)(_t, 0, out var type) < 0) return;
+            if (Com.F<FnIOutP>(_t, MF.T_GetOutputCurrentType)(_t, 0, out var type) < 0) return;
             try {
                 var header = MF.TryBlob(type, MF.MT_MPEG_SEQUENCE_HEADER);
                 if (header != null && header.Length != 0) _seqHeader = header;
@@ -230,12 +230,12 @@ namespace Ixlaren
                     EncodeAsync(sample, outputs);
                     return;
                 }
-                int hr = Com.F<FnIPI>(_t, 24)(_t, 0, sample, 0);
+                int hr = Com.F<FnIPI>(_t, MF.T_ProcessInput)(_t, 0, sample, 0);
                 // A full software encoder is drained once and the sample offered again before the
                 // error is raised.
                 if (hr == MF_E_NOTACCEPTING) {
                     Drain(outputs);
-                    hr = Com.F<FnIPI>(_t, 24)(_t, 0, sample, 0);
+                    hr = Com.F<FnIPI>(_t, MF.T_ProcessInput)(_t, 0, sample, 0);
                 }
                 Com.Check(hr, "압축 입력");
                 Drain(outputs);
@@ -266,7 +266,7 @@ namespace Ixlaren
                     Thread.Sleep(1);
                 }
             }
-            Com.Check(Com.F<FnIPI>(_t, 24)(_t, 0, s, 0), "압축 입력");
+            Com.Check(Com.F<FnIPI>(_t, MF.T_ProcessInput)(_t, 0, s, 0), "압축 입력");
             _needInput--;
 
             // 결과가 곧 나오면 잠깐 기다려 같이 가져간다.
@@ -280,12 +280,12 @@ namespace Ixlaren
         }
 
         bool PollEvent(List<Frame> outputs) {
-            int hr = Com.F<FnIOutP>(_events, 3)(_events, 1, out var ev);
+            int hr = Com.F<FnIOutP>(_events, MF.Gen_GetEvent)(_events, 1, out var ev);
             // Polling without blocking; no event means nothing to do, any other error throws.
             if (hr == MF_E_NO_EVENTS_AVAILABLE || (hr >= 0 && ev == IntPtr.Zero)) return false;
             Com.Check(hr, "압축기 이벤트");
             try {
-                Com.F<FnOutI>(ev, 33)(ev, out int type);
+                Com.F<FnOutI>(ev, MF.Ev_GetType)(ev, out int type);
                 if (type == METransformNeedInput) _needInput++;
                 else if (type == METransformHaveOutput) Pull(outputs);
             } finally {
@@ -299,14 +299,14 @@ namespace Ixlaren
             // When the encoder does not allocate its own output samples, an empty sample of
             // _outSize must be supplied each time.
             if (!_provides) buf.Sample = MF.EmptySample(_outSize);
-            int hr = Com.F<MF.FnProcessOutput>(_t, 25)(_t, 0, 1, ref buf, out int status);
+            int hr = Com.F<MF.FnProcessOutput>(_t, MF.T_ProcessOutput)(_t, 0, 1, ref buf, out int status);
             try {
                 if (hr == MF_E_TRANSFORM_NEED_MORE_INPUT) return false;
                 // On a format change the first offered type is accepted and buffer size and
                 // headers are read again before the next pull.
                 if (hr == MF_E_TRANSFORM_STREAM_CHANGE) {
-                    if (Com.F<FnIIOutP>(_t, 14)(_t, 0, 0, out var type) >= 0) {
-                        Com.F<FnIPI>(_t, 16)(_t, 0, type, 0);
+                    if (Com.F<FnIIOutP>(_t, MF.T_GetOutputAvailableType)(_t, 0, 0, out var type) >= 0) {
+                        Com.F<FnIPI>(_t, MF.T_SetOutputType)(_t, 0, type, 0);
                         Com.Release(ref type);
                     }
                     ReadStreamInfo();

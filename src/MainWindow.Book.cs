@@ -380,7 +380,7 @@ namespace Ixlaren
                 var v = AskText("밖에서 켜기 주소", "상대 PC가 있는 곳의 공유기 주소(공인 IP 또는 DDNS 이름)와 포트입니다. 예: myhome.iptime.org:9\n"
                     + (b.WolIp != null ? "마지막으로 연결했을 때 상대의 공인 IP: " + b.WolIp + "\n" : "")
                     + "비우면 같은 공유기 안에서만 켭니다.",
-                    b.WolAddr ?? (b.WolIp != null ? b.WolIp + ":9" : ""), "저장", true);
+                    b.WolAddr ?? (b.WolIp != null ? b.WolIp + ":" + Wol.Port : ""), "저장", true);
                 if (v == null) return;
                 b.WolAddr = v.Trim().Length == 0 ? null : v.Trim();
                 // With no store file or an embedded store the change stays in memory only and no
@@ -471,7 +471,7 @@ namespace Ixlaren
             var pin = AskPin(this, false);                    // 연결할 때마다 묻는다 (저장해 두지 않음)
             if (pin == null) return;
             var v = Verifier(DataStore.Unhide(b.Key), pin);
-            if (_session == null) { TxtPeer.Text = b.Code; _retries = 0; _maxRetries = 3;
+            if (_session == null) { TxtPeer.Text = b.Code; _retries = 0; _maxRetries = MaxRetries;
                 ConnectTo(b.Code, v, b.Kid); }
             else SpawnHelper(b.Code, v, b.Kid);
         }

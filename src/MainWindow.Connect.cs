@@ -272,7 +272,7 @@ namespace Ixlaren
         {
             _waitUntil = DateTime.MinValue;
             _retries = 0;        // 새로 누를 때마다 다시 시도 횟수를 새로 센다
-            _maxRetries = 3;
+            _maxRetries = MaxRetries;
             ConnectTo(Digits(TxtPeer), Digits(TxtPass), null);
         }
 

@@ -33,7 +33,7 @@ namespace Ixlaren
             // "--tray" argument, never the path itself.
             _startTray = Array.IndexOf(Environment.GetCommandLineArgs(), "--tray") > 0;
             _system = Array.IndexOf(Environment.GetCommandLineArgs(), "--system") > 0;
-            _maxRetries = 3;
+            _maxRetries = MaxRetries;
             _moveLock = new object();
             _moveClock = Stopwatch.StartNew();
             _clip = new ClipboardWatcher();
@@ -208,7 +208,7 @@ namespace Ixlaren
             if (!string.IsNullOrEmpty(_helperPass) && _helperKid != null)
             {
                 _retries = 0;
-                _maxRetries = 3;
+                _maxRetries = MaxRetries;
                 ConnectTo(_helperCode, _helperPass, _helperKid);
                 return;
             }

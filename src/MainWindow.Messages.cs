@@ -443,7 +443,7 @@ namespace Ixlaren
                     string why = _peerCode + " PC가 틀린 암호를 넣었습니다";
                     // After five wrong passwords the password is replaced. A peer that guessed the
                     // old one then has to start over against a new one.
-                    if (_fails >= 5)
+                    if (_fails >= MaxFails)
                     {
                         _fails = 0;
                         _myPass = Auth.NewPassword();

@@ -244,7 +244,7 @@ namespace Ixlaren
             }
             // Only the viewer asks to reconnect; a host whose peer went silent just ends the
             // session.
-            if ((DateTime.UtcNow - _lastSeen).TotalSeconds > 8)
+            if ((DateTime.UtcNow - _lastSeen).TotalSeconds > DeadSec)
                 EndSession("StErr", "연결이 끊겼습니다 (8초 동안 응답 없음)", _role == Role.Viewer);   // 돌리는 창은 금방 다시 연다 (00008)
         }
 
@@ -393,7 +393,7 @@ namespace Ixlaren
             _retries++;
             _retrying = true;
             SetStatus("StWarn", (_powerDown ? "상대 PC가 켜지기를 기다리는 중 (" : "끊겨서 다시 연결합니다 (") + _retries + "/" + _maxRetries + ")...");
-            await Task.Delay(_maxRetries > 3 ? 3000 : 2500);
+            await Task.Delay(_maxRetries > MaxRetries ? 3000 : 2500);
             // After the delay, the connect is skipped if a session already exists, the app closed,
             // or the user stopped retrying.
             if (_session == null && !_closed && _savedCode != null) ConnectTo(_savedCode, _savedPass, _savedKid);
@@ -405,7 +405,7 @@ namespace Ixlaren
             _retrying = false; ReleaseViewSignal();
             // Clearing _savedCode makes a Reconnect that is already waiting skip its connect.
             _savedCode = null; _waitUntil = DateTime.MinValue; _retries = 0;
-            _maxRetries = 3;                           // 다시 연결로 올려 둔 한도를 되돌린다 (00009)
+            _maxRetries = MaxRetries;                       // 다시 연결로 올려 둔 한도를 되돌린다 (00009)
             bool down = _powerDown; _powerDown = false;
             if (_session != null && !_authed) EndSession("StIdle", "다시 연결을 멈췄습니다");
             else if (_session == null) { SetStatus("StIdle", "다시 연결을 멈췄습니다"); UpdateButtons(); }

@@ -206,7 +206,7 @@ namespace Ixlaren
             string s; try { s = Encoding.UTF8.GetString(b); } catch { return; }
             // Text without the "IXLAREN " prefix, including datagrams from other programs, is
             // ignored.
-            if (!s.StartsWith("IXLAREN ")) return;
+            if (!s.StartsWith(Tag + " ")) return;
             var h = PeerMessage;
             // Skips the four-letter tag and the space after it.
             if (h != null) h(this, from, s.Substring(Tag.Length + 1));

@@ -351,14 +351,14 @@ namespace Ixlaren
             else
             {
                 // 상대가 준비 중이면(설치 등) 대기 시간 연장
-                var end = DateTime.UtcNow.AddSeconds(30);
+                var end = DateTime.UtcNow.AddSeconds(TunnelOfferWaitSec);
                 bool extended = false;
                 while (!_closed && !Connected && _tunOffer == null && !_tunFail
                        && DateTime.UtcNow < end)
                 {
                     // The deadline is extended only once, on the first sign of prep, so repeated
                     // prep signals cannot keep pushing it back.
-                    if (_tunPrep && !extended) { extended = true; end = DateTime.UtcNow.AddMinutes(6); }
+                    if (_tunPrep && !extended) { extended = true; end = DateTime.UtcNow.AddSeconds(TunnelPrepWaitSec); }
                     if (!ForceTunnel) SendDirectHellos();
                     progress((_tunPrep ? "상대 PC가 밖으로 연결할 준비를 하는 중... "
                                        : "밖으로 돌아가는 길을 여는 중... ") + Left(end) + "초");
@@ -375,7 +375,7 @@ namespace Ixlaren
                 UseLink(client);
                 // The join task is started before polling for HELLO/ACK and awaited afterwards.
                 // That lets WaitJoinAsync send HELLO as soon as the link opens.
-                var join = client.ConnectAsync(offer, TimeSpan.FromSeconds(60), ct);
+                var join = client.ConnectAsync(offer, TimeSpan.FromSeconds(TunnelJoinSec), ct);
                 await WaitJoinAsync(client, progress);
                 try { await join; } catch { }
             }
@@ -610,7 +610,7 @@ namespace Ixlaren
         {
             // The frame layout is marker byte 183, then the 4 room hash bytes, then the payload.
             // Anything shorter than 5 bytes is dropped.
-            return b.Length >= 5 && b[0] == 183
+            return b.Length >= 5 && b[0] == P2PSocket.BinaryMark
                 && b[1] == _roomHash[0] && b[2] == _roomHash[1]
                 && b[3] == _roomHash[2] && b[4] == _roomHash[3];
         }
@@ -667,7 +667,7 @@ namespace Ixlaren
             if (_closed || !Connected) return;
             int n = payload.Length;
             var frame = new byte[n + 5];
-            frame[0] = 183;
+            frame[0] = P2PSocket.BinaryMark;
             Buffer.BlockCopy(_roomHash, 0, frame, 1, 4);
             Buffer.BlockCopy(payload, 0, frame, 5, n);
 

@@ -156,7 +156,7 @@ namespace Ixlaren
             if (p.Length < 1) return;
             if (p[0] == 23) { OnParity(p); return; }
             if (p[0] == 24) { OnProbe(p); return; }
-            if (p.Length < 14 || p[0] != 20) return;
+            if (p.Length < VideoSender.Header || p[0] != 20) return;
             BytesReceived += p.Length;
             uint frame = BitConverter.ToUInt32(p, 1);
             int idx = BitConverter.ToUInt16(p, 5);
@@ -185,8 +185,8 @@ namespace Ixlaren
                 }
                 var part = GetPart(frame, cn, (p[9] & 1) != 0, BitConverter.ToUInt16(p, 10), BitConverter.ToUInt16(p, 12));
                 if (part == null || part.Chunks[idx] != null) return;
-                var data = new byte[p.Length - 14];
-                Buffer.BlockCopy(p, 14, data, 0, data.Length);
+                var data = new byte[p.Length - VideoSender.Header];
+                Buffer.BlockCopy(p, VideoSender.Header, data, 0, data.Length);
                 part.Chunks[idx] = data; part.Got++;
                 part.Last = DateTime.UtcNow;
                 if (part.Par != null) TryRepair(part, idx % part.Ng);
@@ -234,7 +234,7 @@ namespace Ixlaren
         /// <summary>여분 조각 받기.</summary>
         void OnParity(byte[] p)
         {
-            if (p.Length <= 20) return;
+            if (p.Length <= VideoSender.FecHeader) return;
             BytesReceived += p.Length;
             uint frame = BitConverter.ToUInt32(p, 1);
             int idx = BitConverter.ToUInt16(p, 5);
@@ -249,9 +249,9 @@ namespace Ixlaren
                 if (part.Par == null) { part.Par = new byte[ng][]; part.Ng = ng; }
                 if (part.Ng != ng || part.Par[idx] != null) return;
                 part.Total = (int)BitConverter.ToUInt32(p, 16);
-                part.Size = p.Length - 20;
+                part.Size = p.Length - VideoSender.FecHeader;
                 var data = new byte[part.Size];
-                Buffer.BlockCopy(p, 20, data, 0, data.Length);
+                Buffer.BlockCopy(p, VideoSender.FecHeader, data, 0, data.Length);
                 part.Par[idx] = data;
                 part.Last = DateTime.UtcNow;
                 TryRepair(part, idx);

@@ -106,7 +106,7 @@ namespace Ixlaren
             catch { }
             foreach (var b in bcasts)
             {
-                targets.Add(new IPEndPoint(IPAddress.Parse(b), 9));
+                targets.Add(new IPEndPoint(IPAddress.Parse(b), Port));
                 targets.Add(new IPEndPoint(IPAddress.Parse(b), 7));
             }
             // kültéri target: „host” vagy „host:port" (ha a port nem szabványos,
@@ -114,13 +114,13 @@ namespace Ixlaren
             if (!string.IsNullOrWhiteSpace(outside))
             {
                 string raw = outside.Trim();
-                int port = 9;
+                int port = Port;
                 int c = raw.LastIndexOf(':');
                 // Only a positive port below 65536 after the last colon is split off; otherwise
                 // the whole text is the host and port falls back to 9. "pc.example:40009" gives
                 // host "pc.example", port 40009.
                 if (c > 0 && int.TryParse(raw.Substring(c + 1), out port) && port > 0 && port < 65536) raw = raw.Substring(0, c);
-                else port = 9;
+                else port = Port;
                 try
                 {
                     // Only IPv4 results are used, since the socket is IPv4; at most two addresses

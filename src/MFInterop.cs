@@ -19,7 +19,7 @@ namespace Ixlaren
         static readonly System.Collections.Generic.Dictionary<IntPtr, Delegate> _cache =
             new System.Collections.Generic.Dictionary<IntPtr, Delegate>();
 
-        // 함수 포인터 하나당 대리자는 하나만 만든다 (수정 #64: 대리자가 GC에 묻혀 떨어지는 일 막기).
+        // 함수 포인터 하나당 대리자는 하나만 만든다 (대리자가 GC에 묻혀 떨어지는 일 막기).
         public static T F<T>(IntPtr p, int i) where T : class
         {
             // A null object pointer would make the vtable read fault in native memory, so it is
@@ -72,7 +72,7 @@ namespace Ixlaren
 
     internal sealed class ComFail : Exception
     {
-        // HResult는 Exception이 이미 쓰고 있어 이름을 바꿈 (수정 #52)
+        // HResult는 Exception이 이미 쓰고 있어 이름을 바꿈
         public readonly int HResult2;
         /// <summary>
         /// The message ends with the code as eight hex digits, e.g. " 실패 (0xC00D6D72)".
@@ -266,7 +266,7 @@ namespace Ixlaren
         [DllImport("mfplat.dll")]
         public static extern int MFCreateMediaType(out IntPtr type);
 
-        // ---------- 형식 칸 채우기 (수정 #38, #39 공통) ----------
+        // ---------- 형식 칸 채우기 ----------
         public static void SetU32(IntPtr a, Guid k, int v) { Com.Check(Com.F<FnGuidI>(a, A_SetUINT32)(a, ref k, v), "속성"); }
         public static void SetU64(IntPtr a, Guid k, long v) { Com.Check(Com.F<FnGuidL>(a, A_SetUINT64)(a, ref k, v), "속성"); }
         public static void SetGuid(IntPtr a, Guid k, Guid v) { Com.Check(Com.F<FnGuidGuid>(a, A_SetGUID)(a, ref k, ref v), "속성"); }
@@ -345,7 +345,8 @@ namespace Ixlaren
             finally { Com.Release(ref mb); Com.Release(ref s); }
         }
 
-        // 내용 없는 출력 표본 — 되돌려 준 변환기가 이 안을 채운다 (수정 #35, #40)
+        // 내용 없는 출력 표본 — 되돌려 준 변환기가 이 안을 채운다
+
         public static IntPtr EmptySample(int size)
         {
             IntPtr mb = IntPtr.Zero, s = IntPtr.Zero;

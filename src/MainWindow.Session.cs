@@ -60,7 +60,7 @@ namespace Ixlaren
                     if (_xfer != x) return;
                     var place = Transfers.FolderLabel(path);
                     XferNote($"받음: {name} ({place})");
-                    CurrentBox()?.Received(name, path, place);  // 끝난 줄을 남긴다 (00036)
+                    CurrentBox()?.Received(name, path, place);  // 끝난 줄을 남긴다
                 });
             x.Failed += (name, why) =>
                 Dispatcher.BeginInvoke(() =>
@@ -84,16 +84,16 @@ namespace Ixlaren
             box.CancelAllClicked += id => { if (_xfer is { } x) x.CancelAll(id); };
         }
 
-        /// <summary>상자와 이 줄 둘 다 — 한쪽만 갱신하면 보기·주는 화면에서 연결 줄이 그대로라 돌리는 쪽이 멈춘 듯 보인다 (00047).</summary>
+        /// <summary>상자와 이 줄 둘 다 — 한쪽만 갱신하면 보기·주는 화면에서 연결 줄이 그대로라 돌리는 쪽이 멈춘 듯 보인다.</summary>
         void XferNote(string text)
         {
             _xferNote = text;
             if (_viewer != null) _viewer.SetTransfer(text);
-            if (_role == Role.Host) ShowConnected();   // 준 쪽은 주는 화면에 머문다 (00049)
+            if (_role == Role.Host) ShowConnected();   // 준 쪽은 주는 화면에 머문다
             SetStatus("StWarn", text);
         }
 
-        /// <summary>보낼 파일을 창으로 고른다. <paramref name="start"/>가 있으면 그것으로 시작 — 끌어다 놓은 경우 (00048).</summary>
+        /// <summary>보낼 파일을 창으로 고른다. <paramref name="start"/>가 있으면 그것으로 시작 — 끌어다 놓은 경우.</summary>
         void AskSend(Window owner, string[]? start)
         {
             if (_xfer == null || !_authed) return;
@@ -102,12 +102,12 @@ namespace Ixlaren
             SendFiles(d.Files, d.Dest);
         }
 
-        /// <summary>고른 목록을 보낸다 — 폴더는 건너뛴다. 00048.</summary>
+        /// <summary>고른 목록을 보낸다 — 폴더는 건너뛴다.</summary>
         void SendFiles(string[] files, string dest)
         {
             if (_xfer is not { } xf || !_authed) return;
             var box = CurrentBox();
-            if (box != null) box.OutgoingDest = Transfers.DestLabel(dest);   // 받는 쪽 표시를 이름으로 (00047)
+            if (box != null) box.OutgoingDest = Transfers.DestLabel(dest);   // 받는 쪽 표시를 이름으로
             int n = 0;
             foreach (var f in files)
             {
@@ -118,14 +118,14 @@ namespace Ixlaren
             if (n > 0) XferNote($"보낼 준비: 파일 {n}개 → 상대 PC의 {Transfers.DestLabel(dest)}");
         }
 
-        /// <summary>상대 PC의 파일을 이쪽으로 받는다 — 보기·주는 쪽 모두. 00049.</summary>
+        /// <summary>상대 PC의 파일을 이쪽으로 받는다 — 보기·주는 쪽 모두.</summary>
         void AskPull(Window owner)
         {
             if (_xfer == null || !_authed || _pull != null) return;
             // The session is captured before the modal dialog. If the peer drops and a new session
             // comes up while the dialog is open, the listing requests and PULL lines are not sent
             // to the new peer.
-            var sess = _session;               // 고르는 사이에 상대가 끊고 새로 붙지 않았는지 (00052, 00053)
+            var sess = _session;               // 고르는 사이에 상대가 끊고 새로 붙지 않았는지
             var d = new PullDialog(owner, (req, path) =>
             {
                 var s = _session;
@@ -135,16 +135,16 @@ namespace Ixlaren
             bool ok;
             try { ok = d.ShowDialog() == true; }
             finally { _pull = null; }
-            if (!ok || !ReferenceEquals(_session, sess) || sess == null) return;   // '닫기'(00058)
+            if (!ok || !ReferenceEquals(_session, sess) || sess == null) return;   // '닫기'
             var box = CurrentBox();
-            if (box != null) box.OutgoingDest = Transfers.DestLabel(d.Dest);   // '상대 PC → 받은 파일' (00051)
+            if (box != null) box.OutgoingDest = Transfers.DestLabel(d.Dest);   // '상대 PC → 받은 파일'
             // Each file goes out as its own "PULL dest|file" line, so the receiver splits on the
             // first '|', and a destination label must not contain one.
             foreach (var f in d.Files) sess.Send($"PULL {d.Dest}|{f}");
             XferNote($"가져오기 요청: 파일 {d.Files.Length}개 → 이 PC의 {Transfers.DestLabel(d.Dest)}");
         }
 
-        /// <summary>주는 PC가 받는 쪽의 폴더 목록을 잘라 보낸다 — 받는 쪽이 이어 붙인다. 00049.</summary>
+        /// <summary>주는 PC가 받는 쪽의 폴더 목록을 잘라 보낸다 — 받는 쪽이 이어 붙인다.</summary>
         void HostList(string arg)
         {
             var s0 = _session;
@@ -159,7 +159,7 @@ namespace Ixlaren
                 string body;
                 // A failure becomes a body starting with '!', so the receiver still gets a reply
                 // for this request id and does not wait forever.
-                try { body = FolderList.Build(path); } catch (Exception ex) { body = "!" + ex.Message; }   // 못 읽힌 폴더도 줄 하나로 (00049)
+                try { body = FolderList.Build(path); } catch (Exception ex) { body = "!" + ex.Message; }   // 못 읽힌 폴더도 줄 하나로
                 var parts = FolderList.Split(body, 800);
                 for (int i = 0; i < parts.Count; i++)
                 {
@@ -169,17 +169,17 @@ namespace Ixlaren
                     s0.Send($"LSR {req} {i} {parts.Count} {parts[i]}");
                     // This pauses 2 ms after every 16 parts (i = 15, 31, ...). A 100-part listing
                     // therefore pauses 6 times.
-                    if (i % 16 == 15) Thread.Sleep(2);   // 한꺼번에 쏟지 않는다 (00021)
+                    if (i % 16 == 15) Thread.Sleep(2);   // 한꺼번에 쏟지 않는다
                 }
             });
         }
 
-        /// <summary>켜 둔 PC가 자기 켜기 정보를 보내왔다 (00055). <paramref name="arg"/>는 MAC 목록.</summary>
+        /// <summary>켜 둔 PC가 자기 켜기 정보를 보내왔다. <paramref name="arg"/>는 MAC 목록.</summary>
         void NoteWol(string arg)
         {
-            var macs = arg.Split(' ')[0];                // 끝에 밖의 주소를 덧붙여 보낸다 (00060) — MAC만 나눈다
+            var macs = arg.Split(' ')[0];                // 끝에 밖의 주소를 덧붙여 보낸다 — MAC만 나눈다
             if (!Wol.ValidMacs(macs)) return;
-            // 우리가 본 그 사람의 밖 주소 — 받는 쪽이 www에서 답을 부르는 데 쓴다 (00061).
+            // 우리가 본 그 사람의 밖 주소 — 받는 쪽이 www에서 답을 부르는 데 쓴다.
             string? pub = _session?.PublicPeerIp;
             var s = DataStore.Load();
             bool touched = false;
@@ -197,7 +197,7 @@ namespace Ixlaren
             Log.Write($"켜기 정보 받음 (MAC {macs.Split(',').Length}개" + (pub != null ? " · 밖 주소 있음" : "") + ")");
         }
 
-        /// <summary>주는 PC에서 파일 보내기 (00048).</summary>
+        /// <summary>주는 PC에서 파일 보내기.</summary>
         void OnHostSendFile(object sender, RoutedEventArgs e) => AskSend(this, null);
 
         /// <summary>이 PC가 로그인한 계정의 PC 목록에 있는가.</summary>
@@ -218,12 +218,12 @@ namespace Ixlaren
             if (_session == null || !_authed) return;
             // This runs only when the host is not elevated, because only a non-admin process is
             // kept out of a secure foreground window.
-            if (_role == Role.Host && !Uipi.IsAdmin && Uipi.ForegroundBlocked()) NoteBlocked();   // 포커스가 보안 창 (00010)
+            if (_role == Role.Host && !Uipi.IsAdmin && Uipi.ForegroundBlocked()) NoteBlocked();   // 포커스가 보안 창
 
-            // 0.9.28 · 준 쪽이 보는 사람이 영상을 쓴다는 것을 보고, 그 연결이 직접으로 섰는지 따라본다 (00016).
-            // 서고 3초가 지나야 바꾼다 — 중계에 붙인 직후의 0이 찍는 requestFullFrame(00015)이 15초간 묶이지 않도록.
+            // 0.9.28 · 준 쪽이 보는 사람이 영상을 쓴다는 것을 보고, 그 연결이 직접으로 섰는지 따라본다.
+            // 서고 3초가 지나야 바꾼다 — 중계에 붙인 직후의 0이 찍는 requestFullFrame이 15초간 묶이지 않도록.
             if (_role == Role.Host && _viewerWantsVideo && !_videoBroken && _sender is ScreenSender && !SecureDesk.Active)
-            // 보안 화면으로 넘어가 있으면 하지 않는다 — 그 동안엔 벌써 하던 문을 다시 부르지 않는다 (00084).
+            // 보안 화면으로 넘어가 있으면 하지 않는다 — 그 동안엔 벌써 하던 문을 다시 부르지 않는다.
             {
                 // _directSince uses MaxValue as "not running". Any tick where the path is not
                 // direct resets it, so the switch needs 3 unbroken seconds of a direct path, at
@@ -239,16 +239,16 @@ namespace Ixlaren
                 // The viewer pings every tick. The host sees this traffic, which keeps its
                 // 8-second timeout below from firing.
                 _session.Send("PING " + DateTime.UtcNow.Ticks.ToString());
-                // 화면이 이미 흐르고 있으면 두 번 보내지 않는다 (00074).
+                // 화면이 이미 흐르고 있으면 두 번 보내지 않는다.
                 if (!_gotScreen && _viewer != null) _session.Send(ViewCommand());
             }
             // Only the viewer asks to reconnect; a host whose peer went silent just ends the
             // session.
             if ((DateTime.UtcNow - _lastSeen).TotalSeconds > DeadSec)
-                EndSession("StErr", "연결이 끊겼습니다 (8초 동안 응답 없음)", _role == Role.Viewer);   // 돌리는 창은 금방 다시 연다 (00008)
+                EndSession("StErr", "연결이 끊겼습니다 (8초 동안 응답 없음)", _role == Role.Viewer);   // 돌리는 창은 금방 다시 연다
         }
 
-        /// <summary>중계를 허락받는다 — 로그인 계정이 우선, 이 PC에 등록된 계정은 예비다 (00022).</summary>
+        /// <summary>중계를 허락받는다 — 로그인 계정이 우선, 이 PC에 등록된 계정은 예비다.</summary>
         async Task<bool> RelayGrantAsync(string room)
         {
             var acct = _account;
@@ -312,7 +312,7 @@ namespace Ixlaren
             {
                 ShowLink("StOk", $"{_peerCode} PC가 이 PC에 연결함",
                     $"{(_sender != null ? "화면을 보여 주는 중 · " : "연결됨 · ")}{path}" + (_xferNote != null ? "\n" + _xferNote : ""));
-                BtnHostFile.Visibility = Visibility.Visible;   // 주는 화면에서 보낸다 (00048)
+                BtnHostFile.Visibility = Visibility.Visible;   // 주는 화면에서 보낸다
             }
             else ShowLink("StOk", $"{_peerCode} PC에 연결함", $"연결됨 · {path}");
             SetStatus("StOk", _session.Method == "relay" ? "중계로 연결됨 (무료 · 하루 한도 안에서)" : "직접 연결됨");
@@ -327,19 +327,19 @@ namespace Ixlaren
             Log.Write($"연결 끝: {text}" + (reconnect ? " (다시 연결)" : ""));
             // The role is read before it is reset below, because the tray choice further down
             // needs it.
-            bool wasViewer = _role == Role.Viewer;   // 이어 붙이기에서도 '보는 창을 지킨다'를 알아볼 수 있게 (00010)
+            bool wasViewer = _role == Role.Viewer;   // 이어 붙이기에서도 '보는 창을 지킨다'를 알아볼 수 있게
             // Locking happens only for an authenticated host session, and not during restarts or
             // system runs.
             if (_role == Role.Host && _authed && _autoLock && !_noLock && !_restarting && !_system)
-            { Log.Write("끊으면 잠그기 → 이 PC를 잠금"); try { LockWorkStation(); } catch { } }   // 보여 주던 PC를 자리비움에 남기지 않는다 (00031·00077)
-            MouseVanish.Restore();   // 핸드폰 모드였다면 전역 마우스 끄기를 되돌린다 — 채널과 함께 내린다 (00080)
+            { Log.Write("끊으면 잠그기 → 이 PC를 잠금"); try { LockWorkStation(); } catch { } }   // 보여 주던 PC를 자리비움에 남기지 않는다
+            MouseVanish.Restore();   // 핸드폰 모드였다면 전역 마우스 끄기를 되돌린다 — 채널과 함께 내린다
             if (_sender != null) { _sender.Stop(); _sender = null; }
             // The input worker is released under _inputLock, because other threads take the same
             // lock to use _input.
             lock (_inputLock) { if (_input != null) { InputWorker.Release(_input); _input = null; } }
             if (_xfer != null) { _xfer.Dispose(); _xfer = null; }   // 클립보드 전송 스레드도 내린다
             BtnHostFile.Visibility = Visibility.Collapsed;
-            // 화면을 보던 창이면 지운다 — 그대로 두면 '안 보이는데 전송됩니다' (00008 전용 도구 실사용).
+            // 화면을 보던 창이면 지운다 — 그대로 두면 '안 보이는데 전송됩니다' (전용 도구 실사용).
             _receiver = null;
             if (_video != null) { _video.Dispose(); _video = null; }
             if (_player != null) { _player.Dispose(); _player = null; }
@@ -349,12 +349,12 @@ namespace Ixlaren
                 // _viewer is cleared before Close, so handlers that run while the window closes
                 // see no viewer and do not re-enter this teardown.
                 var vw = _viewer; _viewer = null;
-                vw.ClosingByCode = true;               // 닫힘을 관찰만 한다 — 이유는 ClosingByCode의 주석 (00008)
-                if (!vw.IsClosingNow) vw.Close();      // 일 중에는 닫지 않는다 — 분리하지 않은 채 닫히면 충돌 보고가 됐다 (00008)
+                vw.ClosingByCode = true;               // 닫힘을 관찰만 한다 — 이유는 ClosingByCode의 주석
+                if (!vw.IsClosingNow) vw.Close();      // 일 중에는 닫지 않는다 — 분리하지 않은 채 닫히면 충돌 보고가 됐다
             }
             if (_session != null)
             {
-                // 조작을 도와주는 창 등은 상대의 연결을 건드리지 않고 놓아준다 — 상대는 유지됨으로 보고 자동 재연결한다 (00008).
+                // 조작을 도와주는 창 등은 상대의 연결을 건드리지 않고 놓아준다 — 상대는 유지됨으로 보고 자동 재연결한다.
                 if (!_noBye) { try { _session.Send("BYE"); } catch { } }
                 _session.Dispose(); _session = null;
             }
@@ -370,16 +370,16 @@ namespace Ixlaren
             // Retries continue only while a saved code exists and the counter is below the limit.
             // WrongPassword clears the code, so a wrong password never retries.
             bool again = reconnect && _savedCode != null && _retries < _maxRetries;
-            // 도우미는 다시 붙지 않으면 연결과 함께 끝낸다 (00027).
+            // 도우미는 다시 붙지 않으면 연결과 함께 끝낸다.
             if (!again && _helper && _helperConnected && !_closed) { _quitting = true; Dispatcher.BeginInvoke(Close); return; }
             if (!again && !_closed && !_restarting)
             {
-                if (_userHidden && !wasViewer) _tray?.Show(TrayText());   // 사용자가 내린 창은 체크로 다시 만든다 — 연결 종료로 보기 창을 지키는 경로는 제외 (00010)
+                if (_userHidden && !wasViewer) _tray?.Show(TrayText());   // 사용자가 내린 창은 체크로 다시 만든다 — 연결 종료로 보기 창을 지키는 경로는 제외
                 else { _tray?.Hide(); RestoreFromTray(); }                // 체크 응답을 기다리며 감추지 않는다 — 메인 창 버튼이 차례로 죽었다
             }
             if (!again) { _retrying = false; BtnStopRetry.Visibility = Visibility.Collapsed; ReleaseViewSignal(); }
             if (again) Reconnect();
-            if (!again && _selfUpdate != null && !_closed && !_helper && !_system && !_restarting)    // 보기 창·도우미를 묶어 두지 않는다 (00022·00072)
+            if (!again && _selfUpdate != null && !_closed && !_helper && !_system && !_restarting)    // 보기 창·도우미를 묶어 두지 않는다
             {
                 var up = _selfUpdate; _selfUpdate = null;
                 // A pending self-update starts only once the session is fully ended and no retry
@@ -405,12 +405,12 @@ namespace Ixlaren
             _retrying = false; ReleaseViewSignal();
             // Clearing _savedCode makes a Reconnect that is already waiting skip its connect.
             _savedCode = null; _waitUntil = DateTime.MinValue; _retries = 0;
-            _maxRetries = MaxRetries;                       // 다시 연결로 올려 둔 한도를 되돌린다 (00009)
+            _maxRetries = MaxRetries;                       // 다시 연결로 올려 둔 한도를 되돌린다
             bool down = _powerDown; _powerDown = false;
             if (_session != null && !_authed) EndSession("StIdle", "다시 연결을 멈췄습니다");
             else if (_session == null) { SetStatus("StIdle", "다시 연결을 멈췄습니다"); UpdateButtons(); }
             // This replaces the message set above when the peer was believed to be powered off.
-            if (down) SetStatus("StIdle", "다시 연결을 멈췄습니다 — 꺼진 PC는 주소록 · 계정 목록에서 오른쪽 클릭 → [켜기]로 켤 수 있습니다");   // 더는 묻지 않게 (00029)
+            if (down) SetStatus("StIdle", "다시 연결을 멈췄습니다 — 꺼진 PC는 주소록 · 계정 목록에서 오른쪽 클릭 → [켜기]로 켤 수 있습니다");   // 더는 묻지 않게
         }
 
         // --- 연결 ------------------------------------------------------------
@@ -437,7 +437,7 @@ namespace Ixlaren
             if (!_quitting && !_restarting && !App.Quitting && !_helper)
             {
                 e.Cancel = true;
-                // 닫기 버튼으로는 감추되 끝내지 않는다 (00042·00010).
+                // 닫기 버튼으로는 감추되 끝내지 않는다.
                 _userHidden = true;
                 HideToTray();
                 if (!_trayTold) { _trayTold = true; _tray.Balloon("리모는 계속 켜져 있습니다", "알림 영역(시계 옆)의 리모 아이콘을 누르면 다시 열립니다. 끝내려면 아이콘 오른쪽 클릭 → [리모 끝내기]."); }
@@ -457,7 +457,7 @@ namespace Ixlaren
             // during teardown.
             _closed = true;
             _tick.Stop();
-            MouseVanish.Restore();    // 핸드폰 모드에서 끄는 길이 전역이다 — 창이 사라지면 마우스가 멎는다 (00080)
+            MouseVanish.Restore();    // 핸드폰 모드에서 끄는 길이 전역이다 — 창이 사라지면 마우스가 멎는다
             if (_audio != null) { _audio.Stop(); _audio = null; }
             if (_player != null) { _player.Dispose(); _player = null; }
             if (_sender != null) { _sender.Stop(); _sender = null; }
@@ -466,9 +466,9 @@ namespace Ixlaren
             _clip.Dispose();
             if (_viewer != null)
             {
-                var vw = _viewer; _viewer = null;      // 창을 붙잡은 채 닫지 않는다 — 충돌 원인 (00008)
+                var vw = _viewer; _viewer = null;      // 창을 붙잡은 채 닫지 않는다 — 충돌 원인
                 vw.ClosingByCode = true;               // 닫힘을 관찰만 한다 — BYE는 아래에서 직접 보낸다
-                if (!vw.IsClosingNow) vw.Close();      // 일 중에는 닫지 않는다 — 분리하지 않은 채 닫히면 충돌 보고가 됐다 (00008)
+                if (!vw.IsClosingNow) vw.Close();      // 일 중에는 닫지 않는다 — 분리하지 않은 채 닫히면 충돌 보고가 됐다
             }
             if (_session != null)
             {

@@ -19,7 +19,7 @@ namespace Ixlaren
     // ---------------------------------------------------------------
     /// <summary>
     /// NAT-PMP (RFC 6886). UPnP IGD가 끝내 실패할 때를 대비한 또 다른 표준.
-    /// 요청 한 번에 응답 한 번 — 가볍고 실패도 명확하다(수정 #238).
+    /// 요청 한 번에 응답 한 번 — 가볍고 실패도 명확하다.
     /// </summary>
     public sealed class NatPmp
     {
@@ -145,7 +145,7 @@ namespace Ixlaren
         public const byte BinaryMark = 0xB7;  // UTF-8 텍스트는 0xB7로 시작할 수 없으므로 첫 바이트로 종류를 구분한다
         public event Action<P2PSocket, IPEndPoint, byte[]> BinaryMessage;
 
-        // STUN 응답을 트랜잭션 ID로 대기 중인 호출자에게 돌려줌(수정 #15: 공용 _lastStun 경쟁으로 틀린 포트를 등록하던 문제)
+        // STUN 응답을 트랜잭션 ID로 대기 중인 호출자에게 돌려줌
         readonly ConcurrentDictionary<string, TaskCompletionSource<IPEndPoint>> _stunWait = new ConcurrentDictionary<string, TaskCompletionSource<IPEndPoint>>();
         volatile bool _closed;
 
@@ -215,7 +215,8 @@ namespace Ixlaren
         public void Send(IPEndPoint to, string msg)
         {
             if (_closed || to == null) return;
-            // 가족이 다른 상대에게는 보내지 않는다 — 쌍이 섞이지 않음(수정 #22)
+            // 가족이 다른 상대에게는 보내지 않는다 — 쌍이 섞이지 않음
+
             if ((to.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) != IsV6) return;
             // The tag and space added here are stripped by Handle on the receiving side.
             var b = Encoding.UTF8.GetBytes(Tag + " " + msg);

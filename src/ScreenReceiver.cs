@@ -26,7 +26,7 @@ namespace Ixlaren {
 		public void OnBinary(byte[] p) {
 			if(p.Length < 1) return;
 			BytesReceived += p.Length;
-			if(p[0] == 1 && p.Length >= 23) OnChunk(p);
+			if(p[0] == 1 && p.Length >= ScreenSender.ChunkHeader) OnChunk(p);
 			else if(p[0] == 2 && p.Length >= 11) OnFrameEnd(p);
 		}
 
@@ -59,8 +59,8 @@ namespace Ixlaren {
 				}
 				// A duplicate chunk is ignored so Got only counts distinct indexes.
 				if(part.Chunks[idx] != null) return;
-				var data = new byte[p.Length - 23];
-				Buffer.BlockCopy(p, 23, data, 0, data.Length);
+				var data = new byte[p.Length - ScreenSender.ChunkHeader];
+				Buffer.BlockCopy(p, ScreenSender.ChunkHeader, data, 0, data.Length);
 				part.Chunks[idx] = data;
 				part.Got++;
 				if(part.Got == part.Count) {

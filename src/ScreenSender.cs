@@ -17,7 +17,7 @@ namespace Ixlaren
     public sealed class ScreenSender : ScreenSource
     {
         const int Tile = 128;
-        const int ChunkHeader = 23;
+        public const int ChunkHeader = 23;
         const int Interval = 66;            // 초당 약 15장
         const int MaxWaiting = 3;           // 확인을 기다리는 프레임이 이만큼이면 쉰다
         const int AckTimeoutMs = 1000;      // 이 안에 확인이 없으면 그 프레임의 칸을 다시 보냄

@@ -85,7 +85,6 @@ namespace Ixlaren
         int _lastX, _lastY;
 
         // 커서 모양 (40번 조각을 모은다)
-        const int ShapeHead = 10;   // CursorShare.Header
         int _shapeId = -1, _hotX, _hotY;
         byte[][] _shapeParts;
         bool _shapeKnown;
@@ -315,7 +314,7 @@ namespace Ixlaren
         /// <summary>상대 커서 모양: 40번 조각 [종류 · id 2 · 순번 · 개수 · 핫스팟 x 2 · y 2 · 예비] + PNG 조각.</summary>
         public void PutCursorShape(byte[] b)
         {
-            if (b.Length <= ShapeHead) return;
+            if (b.Length <= CursorShare.Header) return;
             int id = b[1] | (b[2] << 8), idx = b[3], cnt = b[4];
             if (cnt == 0 || idx >= cnt) return;
             if (id != _shapeId || _shapeParts == null || _shapeParts.Length != cnt)
@@ -326,7 +325,7 @@ namespace Ixlaren
             _shapeParts[idx] = b;
             foreach (var p in _shapeParts) if (p == null) return;
             var png = new MemoryStream();
-            foreach (var p in _shapeParts) png.Write(p, ShapeHead, p.Length - ShapeHead);
+            foreach (var p in _shapeParts) png.Write(p, CursorShare.Header, p.Length - CursorShare.Header);
             _shapeParts = null;
             try
             {

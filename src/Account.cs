@@ -160,7 +160,6 @@ namespace Ixlaren
             // cannot break out of the JSON string. Null becomes "".
             var sb = new StringBuilder("\"");
             foreach (char c in s ?? "")
-
             {
                 if (c == '"' || c == '\\') sb.Append('\\').Append(c);
                 else if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));

@@ -346,7 +346,6 @@ namespace Ixlaren
         }
 
         // 내용 없는 출력 표본 — 되돌려 준 변환기가 이 안을 채운다
-
         public static IntPtr EmptySample(int size)
         {
             IntPtr mb = IntPtr.Zero, s = IntPtr.Zero;

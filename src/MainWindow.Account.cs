@@ -276,8 +276,7 @@ public partial class MainWindow : Window
             var row = new DockPanel(); // ● 상태를 제목 좌측에
             // This PC always gets a fixed OK dot and has no connect button. Other PCs get a live
             // dot that the online watch updates.
-            UIElement dotE = me ? new Ellipse
- { Width = 9, Height = 9, Margin = new Thickness(0, 0, 9, 0), Fill = Br("StOk"), ToolTip = "이 PC" }
+            UIElement dotE = me ? new Ellipse { Width = 9, Height = 9, Margin = new Thickness(0, 0, 9, 0), Fill = Br("StOk"), ToolTip = "이 PC" }
                 : OnlineDot(pc.Code, true);
             DockPanel.SetDock(dotE, Dock.Left); row.Children.Add(dotE);
             row.Children.Add(txt);

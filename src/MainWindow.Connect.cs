@@ -645,7 +645,6 @@ namespace Ixlaren
         private void StartVideo(int monitor)
         {
             var vs = new VideoSender(_session); vs.MonitorIndex = monitor; vs.ViewerHz = _viewerHz; vs.AllowRelay = _relayVideoOk;
-
             // 앞의 송신기가 잰 속도가 있으면 이어 씀
             var old = _sender as VideoSender;
             // A bitrate measured by the previous video sender is carried over, so a restart does

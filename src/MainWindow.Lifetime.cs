@@ -10,8 +10,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.Serialization.Json;
 using System.Diagnostics.Eventing.Reader;
-using WinWindow
- = System.Windows.Window;
+using WinWindow = System.Windows.Window;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

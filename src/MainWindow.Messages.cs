@@ -282,7 +282,6 @@ namespace Ixlaren
         {
             // Every injected line gets a rising number so repeats can be told apart.
             HostInputRaw(Interlocked.Increment(ref _keySeq) + " " + body);
-
         }
 
         private void HostInputRaw(string arg)

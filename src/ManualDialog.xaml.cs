@@ -205,7 +205,6 @@ namespace Ixlaren
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0),
                 Template = MakeSmallTemplate()
             };
-
         }
 
         /// <summary>

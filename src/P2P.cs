@@ -216,7 +216,6 @@ namespace Ixlaren
         {
             if (_closed || to == null) return;
             // 가족이 다른 상대에게는 보내지 않는다 — 쌍이 섞이지 않음
-
             if ((to.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) != IsV6) return;
             // The tag and space added here are stripped by Handle on the receiving side.
             var b = Encoding.UTF8.GetBytes(Tag + " " + msg);

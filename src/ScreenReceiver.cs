@@ -116,7 +116,6 @@ namespace Ixlaren {
 			try {
 				using(var ms = new MemoryStream(jpg)) {
 					BitmapSource src = new JpegBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-
 					if(src.Format != PixelFormats.Bgr32) src = new FormatConvertedBitmap(src, PixelFormats.Bgr32, null, 0);
 					// Copies no more than the declared tile size, even if the decoded image is
 					// larger.

@@ -717,7 +717,6 @@ namespace Ixlaren
                 Buffer.BlockCopy(plain, 0, unit, 1, plain.Length);
                 SendFrame(c.Seal(unit, 0, unit.Length));
                 return;
-
             }
             SendPlain(payload);
         }

@@ -290,7 +290,6 @@ namespace Ixlaren
                             // 캡처가 끊김: 잠깐 쉬고 다시 열어 봄.
                             dx.Dispose(); dx = null; System.Threading.Thread.Sleep(200);
                             dx = DxgiCapture.Open(Monitors.Get(capturedMon), out _);
-
                             if (dx == null) { dxgi = false; _refresh = true; continue; }   // 정말 다시 못 만들 때만 GDI로
                             // A reopened capture at a different size cannot reuse the encoder or
                             // buffers, so a full rebuild is requested.
